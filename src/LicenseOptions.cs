@@ -1,0 +1,5 @@
+internal record LicenseOptions(
+    bool IsEnabled,
+    DateOnly? ExpiryDate,
+    int? MaxUsers,
+    string Organization);

@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Server.Hosting;
+
+public class StartupServicesStateAccessor
+{
+    public StartupServicesState State { get; private set; }
+
+    public void SetStarted() => State = StartupServicesState.Started;
+}

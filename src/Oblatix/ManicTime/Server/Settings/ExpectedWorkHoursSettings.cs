@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Settings;
+
+/// <summary>
+/// Hours is used only when Enabled is true.
+/// </summary>
+public record ExpectedWorkHoursSettings(bool Enabled, double Hours);

@@ -1,0 +1,13 @@
+using Oblatix.ManicTime.Shared.Ui;
+using Microsoft.AspNetCore.Mvc.Formatters;
+
+namespace Oblatix.ManicTime.Server.Ui
+{
+    public static class UiRequestJsonOutputFormatter
+    {
+        /// <summary>
+        /// Shared formatter that writes responses using the UI request JSON options.
+        /// </summary>
+        public static readonly SystemTextJsonOutputFormatter Default = new (UiRequestJsonOptions.Default);
+    }
+}
