@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Host.WindowsService;
+using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -111,7 +112,15 @@ namespace Server.Shell
 
                 _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
 
-                return start && _webHost.Start() ? _webHost.Url : null;
+                _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
+
+                if (!start || !_webHost.Start())
+                    return null;
+
+                _startupServiceController.StartAllServicesAsync(CancellationToken.None)
+                    .ContinueWith(t => ApplicationLog.WriteError(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
+
+                return _webHost.Url;
             }
             finally {
                 ApplicationLog.WriteInfo("Interactive: " + Environment.UserInteractive);
@@ -155,7 +164,7 @@ namespace Server.Shell
         protected override void OnStart(string[] args)
             => Task.Run(() => {
                 try {
-                    _webHostController.Start(_cancellationTokenSource.Token);
+                    _webHostController.Initialize<Startup>(ServerStartupArguments.Parse(args), [], true);
                 }
                 catch (Exception ex) {
                     LogError(ex);

@@ -20,6 +20,13 @@ public class ErrorStatusCodePageMiddleware
 	public async Task Invoke(HttpContext context)
 	{
 		await _next.Invoke(context);
+
+		if (HasResponseStarted(context.Response) || !IsErrorStatusCode(context.Response))
+			return;
+
+		_logger.LogDebug("Error page sent for status {statusCode}", context.Response.StatusCode);
+		context.Response.ContentType = "text/html; charset=utf-8";
+		await context.Response.WriteAsync(ErrorStatusCodePageResources.Error);
     }
 
 	private bool HasResponseStarted(HttpResponse response)

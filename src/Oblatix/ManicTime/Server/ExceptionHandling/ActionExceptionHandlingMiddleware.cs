@@ -7,7 +7,6 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Checks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 
 namespace Oblatix.ManicTime.Server.ExceptionHandling;

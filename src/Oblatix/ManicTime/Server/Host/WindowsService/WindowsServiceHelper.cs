@@ -1,0 +1,11 @@
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Oblatix.ManicTime.Server.Host.WindowsService;
+
+public static class WindowsServiceHelper
+{
+    public static string ServiceName { get; private set; } = "ManicTimeServer";
+
+    public static void Initialize(GlobalAppSettings settings)
+        => ServiceName = settings.GetSnapshot().Get<string>("windowsService.name") ?? ServiceName;
+}

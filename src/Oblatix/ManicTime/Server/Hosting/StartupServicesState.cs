@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.Hosting;
+
+public enum StartupServicesState
+{
+    Starting,
+    Started,
+}

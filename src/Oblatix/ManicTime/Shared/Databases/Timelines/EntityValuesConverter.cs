@@ -1,0 +1,19 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
+
+namespace Oblatix.ManicTime.Shared.Databases.Timelines;
+
+/// <summary>
+/// Writes entity values as a JSON object and reads them back.
+/// </summary>
+public class EntityValuesConverter : JsonConverter<EntityValues>
+{
+    public override void WriteJson(JsonWriter writer, EntityValues value, JsonSerializer serializer)
+        => serializer.Serialize(writer, (Dictionary<string, object>)value);
+
+    public override EntityValues ReadJson(JsonReader reader, Type objectType, EntityValues existingValue, bool hasExistingValue, JsonSerializer serializer)
+        => reader.TokenType == JsonToken.Null
+            ? null
+            : new EntityValues(JObject.Load(reader).Properties().Select(p => new KeyValuePair<string, object>(p.Name, p.Value.ToObject<object>())));
+}

@@ -1,0 +1,116 @@
+using Oblatix.ManicTime.Shared.DocumentDb;
+
+namespace Oblatix.ManicTime.Shared.Users;
+
+/// <summary>
+/// Filters for a user lookup; each set filter must hold.
+/// </summary>
+public record UserDatabaseQuery(int[] UserIds, string UserType, string UserKey)
+{
+    public static UserDatabaseQuery All { get; } = new(null, null, null);
+
+    public UserDatabaseQuery WithUserIds(params int[] userIds) => this with { UserIds = userIds };
+
+    public UserDatabaseQuery WithUserId(int userId) => WithUserIds(userId);
+
+    public UserDatabaseQuery WithUserTypeAndKey(string userType, string userKey) => this with { UserType = userType, UserKey = userKey };
+
+    public bool Matches(ServerUser user)
+        => (UserIds == null || UserIds.Contains(user.UserId))
+           && (UserType == null || user.UserType == UserType)
+           && (UserKey == null || string.Equals(user.UserKey, UserKey, StringComparison.OrdinalIgnoreCase));
+}
+
+public interface IUserDatabase
+{
+    Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken);
+
+    Task<ServerUser> GetByUsernameAsync(string username, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Every stored user, deleted ones too.
+    /// </summary>
+    Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// The users with the given ids, or with none given, every user not deleted.
+    /// </summary>
+    Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds);
+
+    Task<ServerUser> CreateAsync(ServerUser user, CancellationToken cancellationToken);
+
+    Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken);
+
+    Task DeleteAsync(int userId, CancellationToken cancellationToken);
+
+    Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken);
+
+    Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken);
+}
+
+/// <summary>
+/// Keeps users as documents in the store.
+/// </summary>
+public class UserDatabase : IUserDatabase, IDocumentDatabase
+{
+    private readonly DocumentDatabase _documentDatabase;
+
+    public UserDatabase(DocumentDatabase documentDatabase)
+    {
+        _documentDatabase = documentDatabase;
+        ((IDocumentDatabase)this).Configure();
+    }
+
+    void IDocumentDatabase.Configure() => _documentDatabase.Configure(DocumentConfiguration.Create<ServerUser>(nameof(ServerUser.UserId)));
+
+    public async Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken)
+        => (await GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Where(query.Matches).ToArray();
+
+    public async Task<ServerUser> GetByUsernameAsync(string username, CancellationToken cancellationToken)
+    {
+        var users = (await GetAllUsersAsync(cancellationToken).ConfigureAwait(false))
+            .Where(u => !u.IsDeleted && string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase))
+            .ToArray();
+        return users.FirstOrDefault(u => u.Username == username) ?? users.FirstOrDefault();
+    }
+
+    public async Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken)
+        => await _documentDatabase.GetAsync<ServerUser>(DocumentQuery.All, cancellationToken).ToArrayAsync(cancellationToken).ConfigureAwait(false);
+
+    public async Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds)
+    {
+        if (userIds.Length > 0)
+            return await _documentDatabase.GetAsync<ServerUser>(DocumentQuery.WithIds(userIds), cancellationToken).ToArrayAsync(cancellationToken).ConfigureAwait(false);
+
+        return (await GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Where(u => !u.IsDeleted).ToArray();
+    }
+
+    public Task<ServerUser> CreateAsync(ServerUser user, CancellationToken cancellationToken)
+    {
+        user.UserId = 0;
+        return SaveAsync(user, cancellationToken);
+    }
+
+    public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken) => _documentDatabase.UpdateAsync(user, cancellationToken);
+
+    public Task DeleteAsync(int userId, CancellationToken cancellationToken) => _documentDatabase.DeleteAsync<ServerUser>(userId, cancellationToken);
+
+    public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
+    {
+        var user = (await GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
+        if (user == null)
+            return null;
+
+        user.Password = manicTimeUser.Password;
+        return await SaveAsync(user, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Drops the records of users marked deleted.
+    /// </summary>
+    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+    {
+        foreach (var user in (await GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Where(u => u.IsDeleted))
+            await DeleteAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+    }
+}

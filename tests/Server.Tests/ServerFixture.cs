@@ -1,0 +1,91 @@
+using System.Net;
+using System.Net.Sockets;
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Logging;
+using Server.Shell;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Server.Tests;
+
+/// <summary>
+/// One server started in this process as Main starts it, on a free port with its own folders and
+/// the database command log on.
+/// </summary>
+public sealed class ServerFixture : IDisposable
+{
+    public ServerFixture()
+    {
+        Root = Directory.CreateTempSubdirectory("server-tests").FullName;
+        var settingsJson = TestSettings.Create(Root, "databaseCommands");
+        Settings = new GlobalAppSettings(settingsJson);
+        DataDir = Settings.GetSnapshot().DataDir();
+
+        StringTable.Initialize(DataDir);
+        KeyMaterialLoader.LoadKey();
+        KeyMaterialLoader.LoadIv();
+        LogWriter = new FileLoggerWriter(Settings.GetSnapshot().LogsDir());
+        ApplicationLog.Writer = LogWriter;
+
+        Controller = new WebHostController(Settings, LogWriter, () => TimeSpan.Zero);
+        Url = Controller.Initialize<Startup>(new ServerStartupArguments(false, false), [], true);
+        Client = new HttpClient { BaseAddress = new Uri(Url) };
+
+        for (var i = 0; i < 100 && Client.GetAsync("/").Result.StatusCode == HttpStatusCode.ServiceUnavailable; i++)
+            Thread.Sleep(100);
+    }
+
+    public string Root { get; }
+    public string DataDir { get; }
+    public string Url { get; }
+    public GlobalAppSettings Settings { get; }
+    public FileLoggerWriter LogWriter { get; }
+    public WebHostController Controller { get; }
+    public HttpClient Client { get; }
+
+    public T Resolve<T>() => Startup.Container.Resolve<T>();
+
+    public IServiceProvider Services => new AutofacServiceProvider(Startup.Container);
+
+    public void Dispose()
+    {
+        Controller.Stop("tests done");
+        Controller.Shutdown();
+    }
+}
+
+[CollectionDefinition("Server")]
+public class ServerCollection : ICollectionFixture<ServerFixture>;
+
+public static class TestSettings
+{
+    /// <summary>
+    /// The shipped settings, with folders under root, a free port, and optionally the database
+    /// command log on.
+    /// </summary>
+    public static JObject Create(string root, string withCommandLog = null)
+    {
+        var settings = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, Program.SettingsFileName)));
+        settings["dataDir"] = Path.Combine(root, "data");
+        settings["logsDir"] = Path.Combine(root, "logs");
+        settings["web"]!["url"] = "http://127.0.0.1:" + FreePort();
+        if (withCommandLog != null)
+            settings["logging"]!["databaseCommands"] = "Commands";
+        return settings;
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
