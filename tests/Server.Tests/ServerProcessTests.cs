@@ -47,6 +47,7 @@ public class ServerProcessTests
         Assert.Contains("Listening on " + _url, output);
         Assert.Contains("stopped.", output);
         Assert.True(Directory.Exists(Path.Combine(_programDir, "MyLogs")));
+        Assert.Empty(Directory.GetFiles(Path.Combine(_programDir, "MyLogs"), "DatabaseCommands*"));
         Assert.True(Directory.Exists(Path.Combine(_programDir, "MyData")));
     }
 

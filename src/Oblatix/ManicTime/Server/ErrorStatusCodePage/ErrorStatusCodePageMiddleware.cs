@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.Controllers.Api;
 
 namespace Oblatix.ManicTime.Server.ErrorStatusCodePage;
 
@@ -19,9 +20,12 @@ public class ErrorStatusCodePageMiddleware
 
 	public async Task Invoke(HttpContext context)
 	{
+		// Read before the rest of the pipeline, which may fill in the Accept header.
+		var isPageRequest = !ApiHelper.IsJavascriptRequest(context.Request);
+
 		await _next.Invoke(context);
 
-		if (HasResponseStarted(context.Response) || !IsErrorStatusCode(context.Response))
+		if (HasResponseStarted(context.Response) || !IsErrorStatusCode(context.Response) || !isPageRequest)
 			return;
 
 		_logger.LogDebug("Error page sent for status {statusCode}", context.Response.StatusCode);
