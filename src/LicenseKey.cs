@@ -12,7 +12,7 @@ internal record LicenseKey(LicenseKeyKind Kind, string Name, string Value)
     {
         if (Kind is LicenseKeyKind.None)
         {
-            return "";
+            return "(none)";
         }
 
         if (Kind is LicenseKeyKind.EmailAndHash)

@@ -1,5 +1,5 @@
 internal record LicenseOptions(
-    bool IsEnabled,
+    bool IsDisabled,
     DateOnly? ExpiryDate,
     int? MaxUsers,
     string Organization);

@@ -2,6 +2,10 @@ using System.Net;
 using System.Net.Sockets;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Shared.Ioc.Autofac;
+using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.TimeProviders;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Hosting;
@@ -27,9 +31,7 @@ public sealed class ServerFixture : IDisposable
         Settings = new GlobalAppSettings(settingsJson);
         DataDir = Settings.GetSnapshot().DataDir();
 
-        StringTable.Initialize(DataDir);
-        KeyMaterialLoader.LoadKey();
-        KeyMaterialLoader.LoadIv();
+        TestKeys.EnsureLoaded();
         LogWriter = new FileLoggerWriter(Settings.GetSnapshot().LogsDir());
         ApplicationLog.Writer = LogWriter;
 
@@ -62,6 +64,47 @@ public sealed class ServerFixture : IDisposable
 
 [CollectionDefinition("Server")]
 public class ServerCollection : ICollectionFixture<ServerFixture>;
+
+public static class TestKeys
+{
+    private static readonly Lazy<bool> Loaded = new(() =>
+    {
+        StringTable.Initialize(Directory.CreateTempSubdirectory("server-keys").FullName);
+        KeyMaterialLoader.LoadKey();
+        KeyMaterialLoader.LoadIv();
+        return true;
+    });
+
+    /// <summary>
+    /// Loads one key material for the whole test run, as the start does for the server.
+    /// </summary>
+    public static void EnsureLoaded() => _ = Loaded.Value;
+}
+
+public static class TestContainer
+{
+    /// <summary>
+    /// A container built as the start builds it, with its own store, and its startup services
+    /// started; the running server's container stays the current one.
+    /// </summary>
+    public static IContainer Create(Action<JObject> configure = null)
+    {
+        TestKeys.EnsureLoaded();
+        StorageConfigurationStartupService.DefaultProviderName = "SQLite";
+        var settings = TestSettings.Create(Directory.CreateTempSubdirectory("server-container").FullName);
+        configure?.Invoke(settings);
+        var previous = Startup.Container;
+        AutofacConfiguratorFactory.Create(new GlobalAppSettings(settings), new ServerStartupArguments(false, false)).Configure();
+        var container = Startup.Container;
+        Startup.Container = previous;
+
+        var builder = new ContainerBuilder();
+        builder.Populate(new ServiceCollection().AddLogging().AddClockTimeProvider());
+        builder.UpdateContainer(container);
+        container.Resolve<StartupServiceController>().StartAllServicesAsync(default).GetAwaiter().GetResult();
+        return container;
+    }
+}
 
 public static class TestSettings
 {

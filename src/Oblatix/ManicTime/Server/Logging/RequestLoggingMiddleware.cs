@@ -25,7 +25,7 @@ public class RequestLoggingMiddleware
         _logger = logger;
         _matcherLogger = matcherLogger;
         UpdateMatcher();
-        settings.Subscribe(UpdateMatcher);
+        settings.Subscribe(_ => UpdateMatcher());
     }
 
     public async Task Invoke(HttpContext context)

@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using System.Security.Principal;
 using Microsoft.AspNetCore.Http;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -19,14 +20,17 @@ public class UserMiddleware
     }
 
     public async Task Invoke(HttpContext context, IUserDatabase userDatabase, ServerRoleDatabase serverRoleDatabase,
-        IUserAccessor userAccessor, IAuthorizationTokenAccessor authorizationTokenAccessor)
+        IUserAccessor userAccessor, IAuthorizationTokenAccessor authorizationTokenAccessor, IUserService userService, IWindowsUserFinder windowsUserFinder)
     {
         if (context.User.Identity?.IsAuthenticated == true)
         {
             var userIdClaim = context.User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+            // A Windows account signs in as its user, who is made on the first sign-in.
             var user = int.TryParse(userIdClaim, out var userId)
                 ? (await userDatabase.GetUsersAsync(context.RequestAborted, userId)).SingleOrDefault()
-                : await userDatabase.GetByUsernameAsync(context.User.Identity.Name, context.RequestAborted);
+                : OperatingSystem.IsWindows() && context.User.Identity is WindowsIdentity windowsIdentity
+                    ? (await userService.GetOrCreateUserAsync(WindowsUser.Create(windowsIdentity, windowsUserFinder.GetUserDetailsAsync), context.RequestAborted)).User
+                    : null;
 
             if (user is { IsDeleted: false })
             {

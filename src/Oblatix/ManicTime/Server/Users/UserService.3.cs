@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.Logging;
 
@@ -11,28 +12,6 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-	public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-	{
-		using (Profiler.Task("UserService.CreateUserAsync"))
-		{
-			var manicTime = (ManicTimeUser)manicTimeUser;
-			if (string.IsNullOrEmpty(manicTime.LockSecret) || string.IsNullOrEmpty(manicTime.Username) || !manicTime.ValidateEmail())
-			{
-				throw new ArgumentException("CreateUser arguments are invalid or missing.");
-			}
-
-			string passwordHash = TripleDesCipher.Encrypt(manicTime.LockSecret);
-			ServerUser serverUser = ServerUser.CreateNew("ManicTime", manicTime.UserKey, manicTime.Username, manicTime.DisplayName, null, null, null, null, passwordHash, 1, null);
-			if (!await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false))
-			{
-				serverUser = serverUser.Archive();
-			}
-
-			ServerUser serverUser2 = await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
-			return serverUser2;
-		}
-	}
-
 	public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
 	{
 		using (Profiler.Task("UserService.ChangeUserEmailAsync"))
@@ -44,7 +23,7 @@ public partial class UserService : IUserService
 				throw new NotFoundException($"User with id {userId} could not be found.");
 			}
 
-			serverUser = ((!(serverUser.UserType == "ManicTime")) ? ((!(serverUser.UserType == "Windows")) ? throw new UserNotFoundException() : serverUser.Update(serverUser.Username, serverUser.DisplayName, serverUser.UserKey, email)) : serverUser.Update(email, serverUser.Name, email));
+			serverUser = ((!(serverUser.UserType == "ManicTime")) ? ((!(serverUser.UserType == "Windows")) ? throw new UserNotFoundException() : serverUser.Update(serverUser.Username, serverUser.DisplayName, serverUser.UserKey, email)) : serverUser.Update(email, serverUser.DisplayName, email));
 			if (serverUser.Password != null)
 			{
 				serverUser = serverUser.ResetPasswordHard(serverUser.Password, TripleDesCipher.Encrypt(_tokenGenerator.Generate()), TripleDesCipher.Encrypt(_tokenGenerator.Generate()));
@@ -72,7 +51,8 @@ public partial class UserService : IUserService
 	{
 		string authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
 		bool value = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-		UsersAllowedOperationsBuilder usersAllowedOperationsBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, value));
+		ServerUser[] activeUsers = await _userDatabase.GetUsersAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		UsersAllowedOperationsBuilder usersAllowedOperationsBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, value), activeUsers);
 		return usersAllowedOperationsBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
 	}
 }

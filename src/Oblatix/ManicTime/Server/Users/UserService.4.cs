@@ -3,33 +3,16 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Debug;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Server.Licensing;
-using Oblatix.ManicTime.Server.ManagedSetup.LicenseInformation;
-using Oblatix.ManicTime.Server.Messaging;
-using Oblatix.ManicTime.Server.Messaging.DataController;
-using Oblatix.ManicTime.Server.Notifications2;
-using Oblatix.ManicTime.Server.Proc;
-using Oblatix.ManicTime.Server.ProductivityAndCategories.Database;
-using Oblatix.ManicTime.Server.ProductivityAndCategories.Service;
+using Oblatix.ManicTime.Server.DependencyInjection;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Teams.DataController;
-using Oblatix.ManicTime.Server.Timelines.DataController;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Exceptions;
-using Oblatix.ManicTime.Shared.Messaging;
-using Oblatix.ManicTime.Shared.Models;
-using Oblatix.ManicTime.Shared.Notifications;
-using Oblatix.ManicTime.Shared.Notifications.Database;
-using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.Authentication;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -96,9 +79,15 @@ public partial class UserService : IUserService
 			foreach (var rootKey in settingsUpdater.GetAllRootKeys())
 				settingsUpdater.Delete(rootKey);
 
-			settingsUpdater.CollectUserEmailReportGarbage(user.UserId, _logger, _timeProvider);
-
 			await settingsUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
+		}
+
+		// Email reports are global settings, so their garbage is collected in the global scope.
+		using (var globalSettingsUpdater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(false))
+		{
+			globalSettingsUpdater.CollectUserEmailReportGarbage(user.UserId, _logger, _timeProvider);
+
+			await globalSettingsUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
 		}
 		
 		if (!_multitenancySettings.Enabled)

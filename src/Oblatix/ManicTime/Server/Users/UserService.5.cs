@@ -7,7 +7,6 @@ namespace Oblatix.ManicTime.Server.Users
     using System.Text;
     using System.Threading;
     using System.Threading.Tasks;
-    using Oblatix.ManicTime.Server.Services;
     using Oblatix.ManicTime.Shared;
     using Oblatix.ManicTime.Shared.AppSettings;
     using Oblatix.ManicTime.Shared.Logging;

@@ -18,7 +18,7 @@ public partial class UserService : IUserService
         using var profiler = Profiler.Task("UserService.UpdateNamesFromActiveDirectory");
         foreach (var user in users)
         {
-            await UpdateUserDetailsFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+            await UpdateNameFromActiveDirectory(user, cancellationToken).ConfigureAwait(false);
         }
     }
 

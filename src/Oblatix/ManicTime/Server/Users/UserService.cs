@@ -1,14 +1,14 @@
 using System.Runtime.Versioning;
 using Autofac;
 using Oblatix.ManicTime.Server.DependencyInjection;
-using Oblatix.ManicTime.Server.ExportData;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.TimeUnits;
-using Oblatix.ManicTime.Shared.UiHandlers.App.Content.Admin.EditUser;
+using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -17,12 +17,9 @@ using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Shared.Multitenancy;
-using Mjml.Net;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.Screenshots;
-using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Shared.Security;
 using Plugins;
 
 namespace Oblatix.ManicTime.Server.Users;
@@ -112,17 +109,13 @@ public partial class UserService : IUserService
     [SupportedOSPlatform("windows")]
     public async Task UpdateUserDetailsFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
     {
-        // A new updater is built on every call. It shares this service's logger and Windows user
-        // finder.
-        var updater = new UserDetailsUpdater(_logger, _windowsUserFinder);
-        await updater.UpdateAsync(users, cancellationToken);
+        await UpdateNamesFromActiveDirectory(users, cancellationToken);
     }
 
     [SupportedOSPlatform("windows")]
     public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
     {
-        var renamer = new DuplicateUsernameRenamer(_windowsUserFinder, _userDatabase, _logger);
-        await renamer.RenameDuplicateUsernamesAsync(cancellationToken);
+        await ((IUserService)this).RenameDuplicateUsernames(cancellationToken);
     }
 
     public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
@@ -186,7 +179,7 @@ public partial class UserService : IUserService
                 user = await CreateUserAsync(userSource, cancellationToken);
                 if (user != null)
                 {
-                    _logger.UserCreated(user.Name);
+                    _logger.UserCreated(user.DisplayName);
 
                     // A newly created user is returned with every validation flag left at its
                     // default, because it was just built from the source's own values.
@@ -208,7 +201,7 @@ public partial class UserService : IUserService
 
         if (user != null)
         {
-            _logger.UserFoundInDatabase(user.Name);
+            _logger.UserFoundInDatabase(user.DisplayName);
 
             return user;
         }
@@ -227,6 +220,13 @@ public partial class UserService : IUserService
     /// </summary>
     public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
     {
+        using var profilingTask = Profiler.Task("UserService.CreateUserAsync");
+        var manicTime = manicTimeUser as ManicTimeUser;
+        if (manicTime != null && (string.IsNullOrEmpty(manicTime.LockSecret) || string.IsNullOrEmpty(manicTime.Username) || !manicTime.ValidateEmail()))
+        {
+            throw new ArgumentException("CreateUser arguments are invalid or missing.");
+        }
+
         ServerRole? role;
         if (manicTimeUser.IsAdmin)
         {
@@ -259,9 +259,11 @@ public partial class UserService : IUserService
         var eligibleUsersWithoutTeams = await _tagCombinationListDatabase.TryGetEligibleUsersWithoutTeamsAsync(assignmentUpdater, cancellationToken);
         // New accounts start active, with recording enabled, permission to edit their own tags,
         // and empty expected-work-hours settings. Name and email are copied from the source.
-        var user = await _userDatabase.CreateAsync(new ServerUser
+        var serverUser = new ServerUser
         {
-            UserName = manicTimeUser.Username,
+            UserType = manicTimeUser.UserType,
+            UserKey = manicTimeUser.UserKey,
+            Username = manicTimeUser.Username,
             Email = manicTimeUser.UserEmailAddress,
             FirstName = manicTimeUser.FirstName,
             LastName = manicTimeUser.LastName,
@@ -271,15 +273,16 @@ public partial class UserService : IUserService
             ExpectedWorkHoursByDay = new NullableExpectedWorkHoursSettings(),
             RecordingIsEnabled = true,
             EligibleUsersWithoutTeams = eligibleUsersWithoutTeams,
-        }, cancellationToken);
+            LockSecret = manicTime == null ? null : TripleDesCipher.Encrypt(manicTime.LockSecret),
+        };
+        if (!await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false))
+        {
+            serverUser = serverUser.Archive();
+        }
+
+        var user = await _userDatabase.CreateAsync(serverUser, cancellationToken);
 
         return user;
-    }
-
-    public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        // Unlock and lock differ only in the active flag handed to SetActiveAsync.
-        return await SetActiveAsync(user, true, cancellationToken);
     }
 
     public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
@@ -287,11 +290,6 @@ public partial class UserService : IUserService
         return await SetActiveAsync(user, false, cancellationToken);
     }
         
-    public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
-    {
-        // A null team id is passed through as it is.
-        return await _userDatabase.SetPrimaryTeamAsync(userId, primaryTeamId, cancellationToken);
-    }
 
     public async Task<ServerUser?> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
     {

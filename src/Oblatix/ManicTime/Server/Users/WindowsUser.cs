@@ -10,7 +10,7 @@ namespace Oblatix.ManicTime.Server.Users
     /// A Windows account keyed by its SID string, with the account name as the username.
     /// </summary>
     [SupportedOSPlatform("windows")]
-    public class WindowsUser : IUserSource
+    public class WindowsUser : IWindowsUser
     {
         private readonly Func<string, CancellationToken, Task<UserDetails>> _getUserDetailsBySidAsync;
 

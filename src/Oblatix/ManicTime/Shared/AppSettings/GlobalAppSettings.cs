@@ -12,7 +12,7 @@ public class GlobalAppSettings
 
     private readonly JObject _defaults;
     private readonly Dictionary<string, JObject> _scopes = new();
-    private readonly List<Action> _subscribers = [];
+    private readonly List<Action<IGlobalAppSettingsSnapshot>> _subscribers = [];
     private readonly object _syncRoot = new();
     private SettingsScopeDatabase _store;
 
@@ -60,7 +60,10 @@ public class GlobalAppSettings
         return Task.FromResult<IGlobalAppSettingsUpdater>(new Updater(this, scopes, scope, edited));
     }
 
-    public IDisposable Subscribe(Action callback)
+    /// <summary>
+    /// The callback gets the new global snapshot after every commit.
+    /// </summary>
+    public IDisposable Subscribe(Action<IGlobalAppSettingsSnapshot> callback)
     {
         lock (_syncRoot)
             _subscribers.Add(callback);
@@ -89,7 +92,7 @@ public class GlobalAppSettings
         if (_store != null)
             await _store.SaveAsync(scope.Key, values.ToString(Newtonsoft.Json.Formatting.None), cancellationToken).ConfigureAwait(false);
 
-        Action[] subscribers;
+        Action<IGlobalAppSettingsSnapshot>[] subscribers;
         lock (_syncRoot)
         {
             _scopes[scope.Key] = (JObject)values.DeepClone();
@@ -97,7 +100,7 @@ public class GlobalAppSettings
         }
 
         foreach (var subscriber in subscribers)
-            subscriber();
+            subscriber(GetSnapshot());
     }
 
     private class Snapshot : IGlobalAppSettingsSnapshot

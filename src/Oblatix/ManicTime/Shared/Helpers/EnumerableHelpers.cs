@@ -11,3 +11,8 @@ public static class EnumerableHelpers
     public static bool NullableSequenceEqual<T>(this IEnumerable<T> first, IEnumerable<T> second)
         => first == null || second == null ? first == null && second == null : first.SequenceEqual(second);
 }
+
+public static class NullFilteringHelpers
+{
+    public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class => items.Where(i => i != null);
+}

@@ -37,6 +37,9 @@ public interface IUserDatabase
     /// </summary>
     Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds);
 
+    /// <summary>
+    /// Null when a user of the same type and key already exists.
+    /// </summary>
     Task<ServerUser> CreateAsync(ServerUser user, CancellationToken cancellationToken);
 
     Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken);
@@ -54,6 +57,7 @@ public interface IUserDatabase
 public class UserDatabase : IUserDatabase, IDocumentDatabase
 {
     private readonly DocumentDatabase _documentDatabase;
+    private readonly SemaphoreSlim _createLock = new(1, 1);
 
     public UserDatabase(DocumentDatabase documentDatabase)
     {
@@ -85,10 +89,22 @@ public class UserDatabase : IUserDatabase, IDocumentDatabase
         return (await GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Where(u => !u.IsDeleted).ToArray();
     }
 
-    public Task<ServerUser> CreateAsync(ServerUser user, CancellationToken cancellationToken)
+    public async Task<ServerUser> CreateAsync(ServerUser user, CancellationToken cancellationToken)
     {
-        user.UserId = 0;
-        return SaveAsync(user, cancellationToken);
+        await _createLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var existing = await GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(user.UserType, user.UserKey), cancellationToken).ConfigureAwait(false);
+            if (existing.Any(u => !u.IsDeleted))
+                return null;
+
+            user.UserId = 0;
+            return await SaveAsync(user, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _createLock.Release();
+        }
     }
 
     public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken) => _documentDatabase.UpdateAsync(user, cancellationToken);

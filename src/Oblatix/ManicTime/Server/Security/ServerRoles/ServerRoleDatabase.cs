@@ -7,20 +7,19 @@ namespace Oblatix.ManicTime.Server.Security.ServerRoles;
 /// Keeps roles as documents. A new store gets the admin role and the role that settings name for
 /// new users.
 /// </summary>
-public class ServerRoleDatabase : IDocumentDatabase
+public class ServerRoleDatabase : DocumentStore<ServerRole>, IDocumentDatabase
 {
-    private readonly DocumentDatabase _documentDatabase;
     private readonly IGlobalAppSettingsSnapshot _settings;
 
     public ServerRoleDatabase(DocumentDatabase documentDatabase, IGlobalAppSettingsSnapshot settings)
+        : base(documentDatabase)
     {
-        _documentDatabase = documentDatabase;
         _settings = settings;
     }
 
     void IDocumentDatabase.Configure()
     {
-        _documentDatabase.Configure(DocumentConfiguration.Create<ServerRole>());
+        DocumentDatabase.Configure(DocumentConfiguration.Create<ServerRole>());
         if (GetAllAsync(CancellationToken.None).GetAwaiter().GetResult().Length > 0)
             return;
 
@@ -32,13 +31,8 @@ public class ServerRoleDatabase : IDocumentDatabase
         }, CancellationToken.None).GetAwaiter().GetResult();
     }
 
-    public async Task<ServerRole[]> GetAllAsync(CancellationToken cancellationToken)
-        => await _documentDatabase.GetAsync<ServerRole>(DocumentQuery.All, cancellationToken).ToArrayAsync(cancellationToken).ConfigureAwait(false);
-
     public async Task<ServerRole> GetByNameAsync(string name, CancellationToken cancellationToken)
         => (await GetAllAsync(cancellationToken).ConfigureAwait(false)).SingleOrDefault(r => r.Name == name);
-
-    public Task<ServerRole> SaveAsync(ServerRole role, CancellationToken cancellationToken) => _documentDatabase.UpdateAsync(role, cancellationToken);
 
     /// <summary>
     /// The roles that the user has: the one the user record names and those that list the user.

@@ -1,0 +1,26 @@
+using Oblatix.ManicTime.Server.Security;
+
+namespace Oblatix.ManicTime.Server.DependencyInjection;
+
+public interface IUserContextScopeFactory
+{
+    /// <summary>
+    /// Makes the context the current one until the scope is disposed.
+    /// </summary>
+    IDisposable Create(UserContext userContext);
+}
+
+public class UserContextScopeFactory : IUserContextScopeFactory
+{
+    public IDisposable Create(UserContext userContext)
+    {
+        var previous = UserContext.Current;
+        UserContext.Current = userContext;
+        return new Scope(() => UserContext.Current = previous);
+    }
+
+    private sealed class Scope(Action restore) : IDisposable
+    {
+        public void Dispose() => restore();
+    }
+}

@@ -1,0 +1,19 @@
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Oblatix.ManicTime.Server.Screenshots;
+
+/// <summary>
+/// Screenshots kept on local disk, a folder a user under the screenshots folder.
+/// </summary>
+public class ScreenshotsDiagnosticsService(IGlobalAppSettingsSnapshot settings)
+{
+    public string ScreenshotsDir => settings.Get<string>("screenshots.dir") ?? Path.Combine(settings.DataDir(), "Screenshots");
+
+    public Task DeleteScreenshotsForUserAsync(string userId, CancellationToken cancellationToken)
+    {
+        var userDir = Path.Combine(ScreenshotsDir, userId);
+        if (Directory.Exists(userDir))
+            Directory.Delete(userDir, true);
+        return Task.CompletedTask;
+    }
+}

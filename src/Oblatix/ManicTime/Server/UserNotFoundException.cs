@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server;
+
+public class UserNotFoundException() : NotFoundException("User not found.");
