@@ -25,7 +25,7 @@ internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
         // to send.
         if (token == null || token.Details.IsDisabled) return null;
 
-        if (token.Kind.EndpointType != default)
+        if (token.Kind.Kind != default)
         {
             // Base64 of the 16-byte MD5 digest, always 24 characters.
             return Convert.ToBase64String(_md5.ComputeHash(Encoding.UTF8.GetBytes(token.Kind.Value)));

@@ -22,9 +22,8 @@ internal static class HexDecoder
         // A null input gives null, not an empty array; an empty string gives an empty array.
         if (data == null) return null;
         var bytes = new byte[data.Length];
-        // Only even positions are decoded, so bytes at odd indexes stay zero; a string "AB" gives
-        // { 0, 0 }, and "CD" gives { 2, 0 }.
-        for (var i = 0; i < bytes.Length; i += 2)
+        // Each character becomes one byte: "AB" gives { 0, 1 }.
+        for (var i = 0; i < bytes.Length; i++)
         {
             bytes[i] = Base32ToByte(data[i]);
         }

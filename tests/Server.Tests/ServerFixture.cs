@@ -11,6 +11,7 @@ using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Users;
 using Server.Shell;
 using Xunit;
 
@@ -52,6 +53,37 @@ public sealed class ServerFixture : IDisposable
     public HttpClient Client { get; }
 
     public T Resolve<T>() => Startup.Container.Resolve<T>();
+
+    /// <summary>
+    /// Makes a built-in user with a password, as an admin would, and signs in through /api/token.
+    /// </summary>
+    public async Task<(ServerUser User, HttpResponseMessage TokenResponse)> CreateUserAndSignInAsync(bool admin, string password = "secret", string signInPassword = null)
+    {
+        var users = Resolve<IUserService>();
+        var user = await users.CreateUserAsync(UserServiceTests.Source(admin: admin), default);
+        user = await users.ResetPasswordHardAsync(new ManicTimeUser(user.Username, null, password, "token", "cookie"), default);
+        var response = await Client.PostAsync("/api/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["grant_type"] = "password",
+            ["username"] = user.Username,
+            ["password"] = signInPassword ?? password,
+        }));
+        return (user, response);
+    }
+
+    public async Task<HttpClient> SignedInClientAsync(bool admin)
+    {
+        var (_, response) = await CreateUserAndSignInAsync(admin);
+        var token = (string)JObject.Parse(await response.Content.ReadAsStringAsync())["access_token"];
+        return new HttpClient { BaseAddress = new Uri(Url), DefaultRequestHeaders = { Authorization = new("Bearer", token) } };
+    }
+
+    public Lazy<Task<HttpClient>> AdminClient => _adminClient ??= new(() => SignedInClientAsync(true));
+
+    public Lazy<Task<HttpClient>> UserClient => _userClient ??= new(() => SignedInClientAsync(false));
+
+    private Lazy<Task<HttpClient>> _adminClient;
+    private Lazy<Task<HttpClient>> _userClient;
 
     public IServiceProvider Services => new AutofacServiceProvider(Startup.Container);
 

@@ -18,4 +18,14 @@ public static class LicenseValidator
         if (separator <= 0 || separator == license.Length - 1)
             throw new ValidationException("The license setting is not valid.");
     }
+
+    /// <summary>
+    /// With validateUrl, a server URL in the deployment settings must be absolute.
+    /// </summary>
+    public static void Validate(DeploymentFileDto deploymentFile, bool validateUrl)
+    {
+        var url = deploymentFile?.Server?.Url;
+        if (validateUrl && url != null && !Uri.IsWellFormedUriString(url, UriKind.Absolute))
+            throw new ValidationException("The deployment server URL is not valid.");
+    }
 }

@@ -1,6 +1,8 @@
 using Autofac;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Shared.DataExport.File;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
@@ -24,5 +26,8 @@ public class ServerModule : Module
         builder.RegisterType<SettingsScopeDatabase>().As<IDocumentDatabase>().AsSelf().SingleInstance();
         builder.RegisterType<RequestTypeCache>().SingleInstance();
         builder.RegisterType<UrlHelper>();
+        builder.RegisterType<LicenseDataProvider>().SingleInstance();
+        builder.RegisterType<LegacyServerSettingsDatabase>().As<IDocumentDatabase>().AsSelf().SingleInstance();
+        builder.RegisterType<FileDataExportService>().SingleInstance();
     }
 }

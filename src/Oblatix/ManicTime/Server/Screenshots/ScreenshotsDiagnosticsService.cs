@@ -1,4 +1,5 @@
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Screenshots.Settings;
 
 namespace Oblatix.ManicTime.Server.Screenshots;
 
@@ -7,7 +8,7 @@ namespace Oblatix.ManicTime.Server.Screenshots;
 /// </summary>
 public class ScreenshotsDiagnosticsService(IGlobalAppSettingsSnapshot settings)
 {
-    public string ScreenshotsDir => settings.Get<string>("screenshots.dir") ?? Path.Combine(settings.DataDir(), "Screenshots");
+    public string ScreenshotsDir => settings.GetScreenshotsSettings().Dir ?? Path.Combine(settings.DataDir(), "Screenshots");
 
     public Task DeleteScreenshotsForUserAsync(string userId, CancellationToken cancellationToken)
     {

@@ -34,7 +34,6 @@ public class UsersModule : Module
         builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
         builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
         builder.RegisterType<AssignmentUpdaterFactory>().SingleInstance();
-        builder.RegisterType<LicenseDataProvider>().SingleInstance();
         builder.RegisterType<TimelineService>().As<ITimelineService>().As<IDocumentDatabase>().SingleInstance();
         builder.RegisterTypes(typeof(TeamDatabase), typeof(LeaveService), typeof(LeaveTypeDatabase), typeof(AnnualLeaveDatabase),
                 typeof(NotificationService), typeof(TagCombinationListDatabase), typeof(AssignmentDatabase))

@@ -68,3 +68,10 @@ public enum ServerUserOperation
     ResetPassword,
     Delete,
 }
+
+public enum ClientValidStatus
+{
+    Invalid,
+    Valid,
+    UserLocked,
+}

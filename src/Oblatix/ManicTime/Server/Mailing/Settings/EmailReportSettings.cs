@@ -22,3 +22,18 @@ public record EmailReportSettings(
 /// When an email report was last sent, per period.
 /// </summary>
 public record EmailReportStateWithLegacySettings(int Id, DateTime? MonthlyLastSend, DateTime? WeeklyLastSend, DateTime? YearlyLastSend);
+
+/// <summary>
+/// A team email report with its send times, as older servers kept it.
+/// </summary>
+public record LegacyEmailReportWithStateDocument(
+    int Id,
+    int? TeamId,
+    bool IsWeeklySelected,
+    bool IsMonthlySelected,
+    bool IsAnnualSelected,
+    string Recipients,
+    TimeOnly? StartTime,
+    DateTime? MonthlyLastSend,
+    DateTime? WeeklyLastSend,
+    DateTime? AnnualLastSend);

@@ -1,4 +1,3 @@
-using System.Reactive.Linq;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 

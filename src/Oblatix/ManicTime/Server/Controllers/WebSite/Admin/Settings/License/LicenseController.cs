@@ -47,7 +47,7 @@ public class LicenseController : Controller
 
         // With no license key set, the server reports itself as a trial but still reports the user
         // limit.
-        if (license.Kind.Kind == LicenseType.None)
+        if (license.Kind.Kind == LicenseKeyKind.None)
         {
             return new LicenseViewModel
             {
@@ -83,7 +83,7 @@ public class LicenseController : Controller
             if (licenseCheckModel == null)
                 return LicenseCheckResult.InvalidLicenseKey;
 
-            if (licenseCheckModel.IsEnabled)
+            if (licenseCheckModel.IsDisabled)
                 return LicenseCheckResult.Expired;
 
             return new LicenseCheckResult(null, licenseCheckModel.ExpiryDate?.ToDateTime(TimeOnly.MinValue), licenseCheckModel.MaxUsers);
