@@ -6,6 +6,7 @@ using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.ExceptionHandling;
 using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Checks;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Microsoft.Extensions.Logging.Abstractions;

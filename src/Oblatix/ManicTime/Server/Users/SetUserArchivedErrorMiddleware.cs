@@ -1,6 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Shared.Checks;
+using Oblatix.ManicTime.Shared;
 
 namespace Oblatix.ManicTime.Server.Users;
 

@@ -1,15 +1,19 @@
-namespace Oblatix.ManicTime.Shared.Checks;
-
-/// <summary>
-/// An error that the client tells apart by its code.
-/// </summary>
-public class ErrorCodeException(string errorCode, string message = null) : Exception(message ?? errorCode)
+namespace Oblatix.ManicTime.Shared.Checks
 {
-    public string ErrorCode { get; } = errorCode;
+    public class ConcurrencyException(string message) : Exception(message);
 }
 
-public class OperationValidationException(string errorCode, string message = null) : ErrorCodeException(errorCode, message);
+namespace Oblatix.ManicTime.Shared
+{
+    /// <summary>
+    /// An error that the client tells apart by its code.
+    /// </summary>
+    public class ErrorCodeException(string errorCode, string message = null) : Exception(message ?? errorCode)
+    {
+        public string ErrorCode { get; } = errorCode;
+    }
 
-public class ConcurrencyValidationException(string errorCode, string message = null) : ErrorCodeException(errorCode, message);
+    public class OperationValidationException(string errorCode, string message = null) : ErrorCodeException(errorCode, message);
 
-public class ConcurrencyException(string message) : Exception(message);
+    public class ConcurrencyValidationException(string errorCode, string message = null) : ErrorCodeException(errorCode, message);
+}

@@ -10,3 +10,10 @@ public static class StringHelpers
     public static string[] SplitIntoLines(this string value)
         => value?.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries) ?? [];
 }
+
+public static class CaseHelpers
+{
+    public static string ToCamelCase(this string value) => string.IsNullOrEmpty(value) ? value : char.ToLowerInvariant(value[0]) + value[1..];
+
+    public static string ToPascalCase(this string value) => string.IsNullOrEmpty(value) ? value : char.ToUpperInvariant(value[0]) + value[1..];
+}

@@ -7,6 +7,11 @@ public record TimelineSchemaType(string Name);
 public record TimelineSchema(TimelineSchemaType Type);
 
 /// <summary>
+/// A tag combination ("a, b") used on a tag timeline; times in seconds since 1970.
+/// </summary>
+public record TimelineTag(string TagCombination, bool IsBillable, double StartTime, double Duration);
+
+/// <summary>
 /// A user's timeline from one device, or the user's server tag timeline.
 /// </summary>
 public class Timeline
@@ -16,6 +21,7 @@ public class Timeline
     public int OwnerId { get; set; }
     public string DeviceName { get; set; }
     public TimelineSchema Schema { get; set; }
+    public TimelineTag[] Tags { get; set; } = [];
 
     public string GetDeviceDisplayName() => DeviceName;
 }

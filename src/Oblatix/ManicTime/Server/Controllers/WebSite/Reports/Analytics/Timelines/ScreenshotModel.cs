@@ -96,3 +96,20 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
         string IconHash
     );
 }
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines {
+    /// <summary>
+    /// A single tag with usage statistics.
+    /// </summary>
+    public record TagEditorTag(
+        string Key,
+        string Name,
+        double LastUsedTime,
+        int NumberOfUses,
+        double TotalTime,
+        int? CommonId,
+        string Color,
+        byte ReportGroupType,
+        string IconHash
+    );
+}
