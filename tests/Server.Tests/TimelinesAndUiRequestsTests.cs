@@ -36,7 +36,7 @@ public class TimelinesAndUiRequestsTests(ServerFixture server)
     {
         var a = await UserWithTagTimelineAsync(Guid.NewGuid().ToString(), "A", new TimelineTag("x, y", false, 100, 10), new TimelineTag("x", true, 200, 5));
         var b = await UserWithTagTimelineAsync(Guid.NewGuid().ToString(), "B", new TimelineTag("x, y", false, 300, 20));
-        var team = await server.Resolve<TeamDatabase>().SaveAsync(new Team(0, "T", null, [new(a.UserId, []), new(b.UserId, [])]), default);
+        var team = await server.Resolve<TeamDatabase>().SaveAsync(new Team(0, "T", [new(a.UserId, []), new(b.UserId, [])]), default);
         var admin = await server.AdminClient.Value;
 
         var teamData = JObject.Parse(await (await admin.PostAsync("/ui-api/requests/GetTagEditorTagsRequest", Json($$"""{"teamId":{{team.Id}}}"""))).Content.ReadAsStringAsync())["data"]!;

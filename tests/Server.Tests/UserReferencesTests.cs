@@ -47,7 +47,7 @@ public class UserReferencesTests
         await container.Resolve<NotificationService>().SaveAsync(new Notification(0, user.UserId, "n"), default);
         await container.Resolve<AnnualLeaveDatabase>().SaveAsync(new AnnualLeave(0, user.UserId, 2026, 20), default);
         await container.Resolve<AnnualLeaveDatabase>().SaveAsync(new AnnualLeave(0, other.UserId, 2026, 20), default);
-        await container.Resolve<TeamDatabase>().SaveAsync(new Team(0, "T", null, [new(user.UserId, []), new(other.UserId, [])]), default);
+        await container.Resolve<TeamDatabase>().SaveAsync(new Team(0, "T", [new(user.UserId, []), new(other.UserId, [])]), default);
         await container.Resolve<TagCombinationListDatabase>().SaveAsync(new TagCombinationList(0, "L", []), default);
         await container.Resolve<AssignmentDatabase>().SaveAsync(new Assignment(0, user.UserId, null, 1, null), default);
         await container.Resolve<AssignmentDatabase>().SaveAsync(new Assignment(0, other.UserId, null, 1, null), default);
@@ -93,7 +93,7 @@ public class UserReferencesTests
         var me = await users.CreateAsync(new ServerUser { UserKey = "me" }, default);
         var mate = await users.CreateAsync(new ServerUser { UserKey = "mate" }, default);
         var stranger = await users.CreateAsync(new ServerUser { UserKey = "stranger" }, default);
-        await container.Resolve<TeamDatabase>().SaveAsync(new Team(0, "T", null, [new(me.UserId, [Operation.ViewUsers]), new(mate.UserId, [])]), default);
+        await container.Resolve<TeamDatabase>().SaveAsync(new Team(0, "T", [new(me.UserId, [Operation.ViewUsers]), new(mate.UserId, [])]), default);
         int[] all = [me.UserId, mate.UserId, stranger.UserId];
 
         async Task<int[]> Visible(IContainer c, int[] ids, params Operation[] operations)

@@ -1,7 +1,9 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.Database.Logging;
 using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
 using Oblatix.ManicTime.Shared.DocumentDb;
@@ -47,6 +49,8 @@ public class AutofacConfigurator
         builder.RegisterInstance(_startupArguments);
         builder.RegisterInstance(documentDatabase);
         builder.RegisterAssemblyModules(typeof(AutofacConfigurator).Assembly);
+        builder.RegisterPrimaryTeams();
+        builder.RegisterActiveDirectory();
 
         var container = builder.Build();
         Startup.Container = container;

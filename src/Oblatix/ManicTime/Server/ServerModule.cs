@@ -1,6 +1,7 @@
 using Autofac;
 using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Hosting;
+using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.DataExport.File;
 using Oblatix.ManicTime.Server.Web;
@@ -23,6 +24,7 @@ public class ServerModule : Module
         builder.RegisterType<StartupServicesStateAccessor>().SingleInstance();
         builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<ServerDatabaseInitializationService>().As<IStartupService>().SingleInstance();
+        builder.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<SettingsScopeDatabase>().As<IDocumentDatabase>().AsSelf().SingleInstance();
         builder.RegisterType<RequestTypeCache>().SingleInstance();
         builder.RegisterType<UrlHelper>();

@@ -35,7 +35,8 @@ public class UsersModule : Module
         builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
         builder.RegisterType<AssignmentUpdaterFactory>().SingleInstance();
         builder.RegisterType<TimelineService>().As<ITimelineService>().As<IDocumentDatabase>().SingleInstance();
-        builder.RegisterTypes(typeof(TeamDatabase), typeof(LeaveService), typeof(LeaveTypeDatabase), typeof(AnnualLeaveDatabase),
+        builder.RegisterType<TeamDatabase>().AsSelf().As<IDocumentDatabase>().As<IObservable<TeamSaved>>().SingleInstance();
+        builder.RegisterTypes(typeof(LeaveService), typeof(LeaveTypeDatabase), typeof(AnnualLeaveDatabase),
                 typeof(NotificationService), typeof(TagCombinationListDatabase), typeof(AssignmentDatabase))
             .AsSelf().As<IDocumentDatabase>().SingleInstance();
     }

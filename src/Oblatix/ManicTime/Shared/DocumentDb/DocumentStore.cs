@@ -17,7 +17,7 @@ public abstract class DocumentStore<T> : IDocumentDatabase
     public async Task<T[]> GetAllAsync(CancellationToken cancellationToken)
         => await DocumentDatabase.GetAsync<T>(DocumentQuery.All, cancellationToken).ToArrayAsync(cancellationToken).ConfigureAwait(false);
 
-    public Task<T> SaveAsync(T document, CancellationToken cancellationToken) => DocumentDatabase.UpdateAsync(document, cancellationToken);
+    public virtual Task<T> SaveAsync(T document, CancellationToken cancellationToken) => DocumentDatabase.UpdateAsync(document, cancellationToken);
 
     public Task DeleteAsync(int id, CancellationToken cancellationToken) => DocumentDatabase.DeleteAsync<T>(id, cancellationToken);
 

@@ -1,15 +1,36 @@
+using System.Reactive.Subjects;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.DocumentDb;
 
 namespace Oblatix.ManicTime.Shared.Teams;
 
-public record TeamMember(int UserId, Operation[] Operations);
+/// <summary>
+/// A member of a team, for all environments or (EnvironmentId) for one of them.
+/// </summary>
+public record TeamMember(int UserId, Operation[] Operations, string EnvironmentId = null);
 
-public record Team(int Id, string Name, string EnvironmentId, TeamMember[] Members)
+public record Team(int Id, string Name, TeamMember[] Members)
 {
     public int Id { get; set; } = Id;
 
     public Team RemoveMember(int userId) => this with { Members = Members.Where(m => m.UserId != userId).ToArray() };
 }
 
-public class TeamDatabase(DocumentDatabase documentDatabase) : DocumentStore<Team>(documentDatabase);
+public record TeamSaved(Team Team);
+
+/// <summary>
+/// Keeps teams, and tells its subscribers of every saved team.
+/// </summary>
+public class TeamDatabase(DocumentDatabase documentDatabase) : DocumentStore<Team>(documentDatabase), IObservable<TeamSaved>
+{
+    private readonly Subject<TeamSaved> _teamSaved = new();
+
+    public override async Task<Team> SaveAsync(Team document, CancellationToken cancellationToken)
+    {
+        var team = await base.SaveAsync(document, cancellationToken).ConfigureAwait(false);
+        _teamSaved.OnNext(new TeamSaved(team));
+        return team;
+    }
+
+    public IDisposable Subscribe(IObserver<TeamSaved> observer) => _teamSaved.Subscribe(observer);
+}

@@ -1,3 +1,4 @@
+using System.Reactive.Linq;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 
