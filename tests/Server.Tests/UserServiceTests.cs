@@ -108,6 +108,8 @@ public class UserServiceTests
         await Assert.ThrowsAsync<ArgumentException>(() => Users.SetMailErrorAsync(999, "x"));
         var windows = await Database.CreateAsync(new ServerUser { UserType = UserTypes.Windows, UserKey = "S-1", Username = "DOMAIN\\w" }, default);
         Assert.Equal("Invalid user type", (await Assert.ThrowsAsync<InvalidOperationException>(() => Users.SetMailErrorAsync(windows.UserId, "x"))).Message);
+        await Users.ChangeUserEmailAsync(windows.UserId, "w@example.com", default);
+        Assert.Equal(("DOMAIN\\w", "w@example.com"), (await Database.GetUsersAsync(default, windows.UserId)).Select(u => (u.Username, u.Email)).Single());
 
         Assert.Equal(7, (await Users.SetPrimaryTeamAsync(user.UserId, 7)).PrimaryTeamId);
         Assert.Null(await Users.SetPrimaryTeamAsync(999, 7));
