@@ -290,7 +290,6 @@ public partial class UserService : IUserService
         return await SetActiveAsync(user, false, cancellationToken);
     }
         
-
     public async Task<ServerUser?> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
     {
         // This overwrites the password on the caller's object before saving, so the passed

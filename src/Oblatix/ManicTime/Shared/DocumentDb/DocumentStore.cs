@@ -23,7 +23,8 @@ public abstract class DocumentStore<T> : IDocumentDatabase
 
     protected async Task DeleteWhereAsync(Func<T, bool> predicate, CancellationToken cancellationToken)
     {
+        var idProperty = DocumentConfiguration.Create<T>().IdProperty;
         foreach (var document in (await GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(predicate))
-            await DeleteAsync((int)DocumentConfiguration.Create<T>().IdProperty.GetValue(document)!, cancellationToken).ConfigureAwait(false);
+            await DeleteAsync((int)idProperty.GetValue(document)!, cancellationToken).ConfigureAwait(false);
     }
 }
