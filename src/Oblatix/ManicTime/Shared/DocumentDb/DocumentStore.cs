@@ -1,18 +1,21 @@
 namespace Oblatix.ManicTime.Shared.DocumentDb;
 
 /// <summary>
-/// Keeps one type of record as documents in the store, with an int Id property.
+/// Keeps one type of record as documents in the store, with an int id property ("Id" unless named).
 /// </summary>
 public abstract class DocumentStore<T> : IDocumentDatabase
 {
-    protected DocumentStore(DocumentDatabase documentDatabase)
+    protected DocumentStore(DocumentDatabase documentDatabase, string idPropertyName = "Id")
     {
         DocumentDatabase = documentDatabase;
+        Configuration = DocumentConfiguration.Create<T>(idPropertyName);
     }
 
     protected DocumentDatabase DocumentDatabase { get; }
 
-    void IDocumentDatabase.Configure() => DocumentDatabase.Configure(DocumentConfiguration.Create<T>());
+    protected DocumentConfiguration Configuration { get; }
+
+    void IDocumentDatabase.Configure() => DocumentDatabase.Configure(Configuration);
 
     public async Task<T[]> GetAllAsync(CancellationToken cancellationToken)
         => await DocumentDatabase.GetAsync<T>(DocumentQuery.All, cancellationToken).ToArrayAsync(cancellationToken).ConfigureAwait(false);
@@ -23,8 +26,7 @@ public abstract class DocumentStore<T> : IDocumentDatabase
 
     protected async Task DeleteWhereAsync(Func<T, bool> predicate, CancellationToken cancellationToken)
     {
-        var idProperty = DocumentConfiguration.Create<T>().IdProperty;
         foreach (var document in (await GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(predicate))
-            await DeleteAsync((int)idProperty.GetValue(document)!, cancellationToken).ConfigureAwait(false);
+            await DeleteAsync((int)Configuration.IdProperty.GetValue(document)!, cancellationToken).ConfigureAwait(false);
     }
 }

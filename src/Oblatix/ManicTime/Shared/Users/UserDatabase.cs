@@ -54,18 +54,16 @@ public interface IUserDatabase
 /// <summary>
 /// Keeps users as documents in the store.
 /// </summary>
-public class UserDatabase : IUserDatabase, IDocumentDatabase
+public class UserDatabase : DocumentStore<ServerUser>, IUserDatabase
 {
-    private readonly DocumentDatabase _documentDatabase;
     private readonly SemaphoreSlim _createLock = new(1, 1);
 
     public UserDatabase(DocumentDatabase documentDatabase)
+        : base(documentDatabase, nameof(ServerUser.UserId))
     {
-        _documentDatabase = documentDatabase;
-        ((IDocumentDatabase)this).Configure();
+        // Configured at once: users are looked up before the startup services configure the store.
+        documentDatabase.Configure(Configuration);
     }
-
-    void IDocumentDatabase.Configure() => _documentDatabase.Configure(DocumentConfiguration.Create<ServerUser>(nameof(ServerUser.UserId)));
 
     public async Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken)
         => (await GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Where(query.Matches).ToArray();
@@ -78,13 +76,12 @@ public class UserDatabase : IUserDatabase, IDocumentDatabase
         return users.FirstOrDefault(u => u.Username == username) ?? users.FirstOrDefault();
     }
 
-    public async Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken)
-        => await _documentDatabase.GetAsync<ServerUser>(DocumentQuery.All, cancellationToken).ToArrayAsync(cancellationToken).ConfigureAwait(false);
+    public Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken) => GetAllAsync(cancellationToken);
 
     public async Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds)
     {
         if (userIds.Length > 0)
-            return await _documentDatabase.GetAsync<ServerUser>(DocumentQuery.WithIds(userIds), cancellationToken).ToArrayAsync(cancellationToken).ConfigureAwait(false);
+            return await DocumentDatabase.GetAsync<ServerUser>(DocumentQuery.WithIds(userIds), cancellationToken).ToArrayAsync(cancellationToken).ConfigureAwait(false);
 
         return (await GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Where(u => !u.IsDeleted).ToArray();
     }
@@ -107,10 +104,6 @@ public class UserDatabase : IUserDatabase, IDocumentDatabase
         }
     }
 
-    public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken) => _documentDatabase.UpdateAsync(user, cancellationToken);
-
-    public Task DeleteAsync(int userId, CancellationToken cancellationToken) => _documentDatabase.DeleteAsync<ServerUser>(userId, cancellationToken);
-
     public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
     {
         var user = (await GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
@@ -124,9 +117,5 @@ public class UserDatabase : IUserDatabase, IDocumentDatabase
     /// <summary>
     /// Drops the records of users marked deleted.
     /// </summary>
-    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
-    {
-        foreach (var user in (await GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Where(u => u.IsDeleted))
-            await DeleteAsync(user.UserId, cancellationToken).ConfigureAwait(false);
-    }
+    public Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken) => DeleteWhereAsync(u => u.IsDeleted, cancellationToken);
 }

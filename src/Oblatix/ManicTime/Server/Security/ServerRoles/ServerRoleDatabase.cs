@@ -19,7 +19,7 @@ public class ServerRoleDatabase : DocumentStore<ServerRole>, IDocumentDatabase
 
     void IDocumentDatabase.Configure()
     {
-        DocumentDatabase.Configure(DocumentConfiguration.Create<ServerRole>());
+        DocumentDatabase.Configure(Configuration);
         if (GetAllAsync(CancellationToken.None).GetAwaiter().GetResult().Length > 0)
             return;
 
