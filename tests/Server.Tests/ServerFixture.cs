@@ -71,12 +71,14 @@ public sealed class ServerFixture : IDisposable
         return (user, response);
     }
 
-    public async Task<HttpClient> SignedInClientAsync(bool admin)
+    public async Task<(ServerUser User, HttpClient Client)> SignedInAsync(bool admin)
     {
-        var (_, response) = await CreateUserAndSignInAsync(admin);
+        var (user, response) = await CreateUserAndSignInAsync(admin);
         var token = (string)JObject.Parse(await response.Content.ReadAsStringAsync())["access_token"];
-        return new HttpClient { BaseAddress = new Uri(Url), DefaultRequestHeaders = { Authorization = new("Bearer", token) } };
+        return (user, new HttpClient { BaseAddress = new Uri(Url), DefaultRequestHeaders = { Authorization = new("Bearer", token) } });
     }
+
+    public async Task<HttpClient> SignedInClientAsync(bool admin) => (await SignedInAsync(admin)).Client;
 
     public Lazy<Task<HttpClient>> AdminClient => _adminClient ??= new(() => SignedInClientAsync(true));
 

@@ -7,6 +7,7 @@ using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines;
 using Oblatix.ManicTime.Server.LegacyTimelines;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Resources;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared;
@@ -53,7 +54,58 @@ public class TimelinesAndUiRequestsTests(ServerFixture server)
         Assert.Empty(notEditable["tags"]!);
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client.PostAsync("/ui-api/requests/GetTagEditorTagsRequest", Json("{}"))).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsync("/ui-api/requests/StartEndReportsRequest", Json("{}"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task TeamsAndUsersForTagEditingFollowEditTimelinesOnTheTokenOrInTheTeam()
+    {
+        var (plain, plainClient) = await server.SignedInAsync(false);
+        var editedByPlain = await server.Resolve<IUserDatabase>().CreateAsync(new ServerUser { UserKey = Guid.NewGuid().ToString() }, default);
+        var notEditedByPlain = await server.Resolve<IUserDatabase>().CreateAsync(new ServerUser { UserKey = Guid.NewGuid().ToString() }, default);
+        var teams = server.Resolve<TeamDatabase>();
+        var editing = await teams.SaveAsync(new Team(0, "Editing", [new(plain.UserId, [Operation.EditTimelines]), new(editedByPlain.UserId, [])]), default);
+        var viewing = await teams.SaveAsync(new Team(0, "Viewing", [new(plain.UserId, [Operation.ViewUsers]), new(notEditedByPlain.UserId, [])]), default);
+        const string path = "/ui-api/requests/GetTeamsAndUsersForTagEditingRequest";
+
+        var forPlain = JObject.Parse(await (await plainClient.PostAsync(path, Json("{}"))).Content.ReadAsStringAsync());
+        Assert.Equal(new[] { editing.Id }, forPlain["teamIds"]!.Values<int>());
+        Assert.Equal(new[] { plain.UserId, editedByPlain.UserId }.Order(), forPlain["userIds"]!.Values<int>());
+
+        var forAdmin = JObject.Parse(await (await (await server.AdminClient.Value).PostAsync(path, Json("{}"))).Content.ReadAsStringAsync());
+        Assert.Equal((await teams.GetAllAsync(default)).Select(t => t.Id), forAdmin["teamIds"]!.Values<int>());
+        Assert.Contains(viewing.Id, forAdmin["teamIds"]!.Values<int>());
+        Assert.Equal((await server.Resolve<IUserDatabase>().GetUsersAsync(default)).Select(u => u.UserId).Order(), forAdmin["userIds"]!.Values<int>());
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client.PostAsync(path, Json("{}"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task StartEndReportGivesEachVisibleUsersFirstStartAndLastEndOfTheChosenDays()
+    {
+        static TimelineTag Entry(int day, int fromMinute, int toMinute)
+        {
+            var start = new DateTime(2026, 3, day).AddMinutes(fromMinute);
+            return new(Guid.NewGuid().ToString(), false, new DateTimeOffset(start, TimeZoneInfo.Local.GetUtcOffset(start)).ToUnixTimeSeconds(), (toMinute - fromMinute) * 60);
+        }
+        // 2 March 2026 is a Monday; Tuesday is left out by the days of the week, Thursday by the range.
+        var a = await UserWithTagTimelineAsync(Guid.NewGuid().ToString(), "A", Entry(2, 720, 990), Entry(2, 480, 600), Entry(3, 540, 1020), Entry(5, 0, 60));
+        var b = await UserWithTagTimelineAsync(Guid.NewGuid().ToString(), "B", Entry(4, 450, 930));
+        var team = await server.Resolve<TeamDatabase>().SaveAsync(new Team(0, "T", [new(a.UserId, []), new(b.UserId, [])]), default);
+        const string path = "/ui-api/requests/StartEndReportsRequest";
+
+        var report = JObject.Parse(await (await (await server.AdminClient.Value).PostAsync(path,
+            Json($$"""{"from":"2026-03-02","to":"2026-03-04","teamId":{{team.Id}},"daysOfWeek":"Monday, 3"}"""))).Content.ReadAsStringAsync());
+        Assert.Equal(new[] { $"{a.UserId} 2026-03-02 28800 59400 30600", $"{b.UserId} 2026-03-04 27000 55800 28800" },
+            report["items"]!.Select(i => $"{i["userId"]} {i["day"]} {i["startTime"]} {i["endTime"]} {i["duration"]}"));
+        var header = report["header"]!;
+        Assert.Equal((27900, 57600, 29700, false), ((int)header["averageStartTime"], (int)header["averageEndTime"], (int)header["averageDuration"], (bool)header["requiredPresenceEnabled"]));
+        Assert.Equal(JTokenType.Null, header["totalLateForWork"]!.Type);
+
+        var (plain, plainClient) = await server.SignedInAsync(false);
+        var hidden = JObject.Parse(await (await plainClient.PostAsync(path,
+            Json($$"""{"from":"2026-03-01","to":"2026-03-31","userIds":["{{a.UserId}}","{{plain.UserId}}"],"daysOfWeek":""}"""))).Content.ReadAsStringAsync());
+        Assert.Empty(hidden["items"]!);
+        Assert.Equal(JTokenType.Null, hidden["header"]!["averageStartTime"]!.Type);
     }
 
     [Fact]

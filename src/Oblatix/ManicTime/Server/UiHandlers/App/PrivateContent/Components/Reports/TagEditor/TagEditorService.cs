@@ -31,7 +31,7 @@ public class TagEditorService(ITimelineService timelineService, TeamDatabase tea
     /// One may edit one's own tags when allowed to, everybody's with EditTimelines, and those of the
     /// members of teams in which one holds EditTimelines.
     /// </summary>
-    public async Task<int[]> GetUserIdsForTagEditingAsync(int? userId, int? teamId, CancellationToken cancellationToken)
+    public async Task<HashSet<int>> GetEditableUserIdsAsync(CancellationToken cancellationToken)
     {
         var me = userAccessor.User;
         var editable = new HashSet<int>();
@@ -41,11 +41,31 @@ public class TagEditorService(ITimelineService timelineService, TeamDatabase tea
             ? (await userDatabase.GetUsersAsync(cancellationToken).ConfigureAwait(false)).Select(u => u.UserId)
             : (await teamMembersChecker.GetOtherTeamMembersCurrentUserIsAuthorizedAsync(Operation.EditTimelines, cancellationToken).ConfigureAwait(false)).Select(m => m.UserId);
         editable.UnionWith(members);
+        return editable;
+    }
 
+    /// <summary>
+    /// Of the team's members, or else of the user (oneself when not given), those whose tags one may edit.
+    /// </summary>
+    public async Task<int[]> GetUserIdsForTagEditingAsync(int? userId, int? teamId, CancellationToken cancellationToken)
+    {
+        var editable = await GetEditableUserIdsAsync(cancellationToken).ConfigureAwait(false);
         var asked = teamId is { } id
             ? (await teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).SingleOrDefault(t => t.Id == id)?.Members.Select(m => m.UserId) ?? []
-            : [userId ?? me.UserId];
+            : [userId ?? userAccessor.User.UserId];
         return asked.Where(editable.Contains).Distinct().ToArray();
+    }
+
+    /// <summary>
+    /// Every team with EditTimelines, else the teams in which one's membership holds it.
+    /// </summary>
+    public async Task<int[]> GetTeamIdsForTagEditingAsync(CancellationToken cancellationToken)
+    {
+        var everyTeam = authorizationTokenAccessor.Token.IsAuthorized(Operation.EditTimelines);
+        return (await teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
+            .Where(t => everyTeam || t.Members.Any(m => m.UserId == userAccessor.User.UserId && m.Operations.Contains(Operation.EditTimelines)))
+            .Select(t => t.Id)
+            .ToArray();
     }
 
     /// <summary>
