@@ -62,14 +62,16 @@ public sealed class ServerFixture : IDisposable
         var users = Resolve<IUserService>();
         var user = await users.CreateUserAsync(UserServiceTests.Source(admin: admin), default);
         user = await users.ResetPasswordHardAsync(new ManicTimeUser(user.Username, null, password, "token", "cookie"), default);
-        var response = await Client.PostAsync("/api/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        return (user, await SignInAsync(user.Username, signInPassword ?? password));
+    }
+
+    public Task<HttpResponseMessage> SignInAsync(string username, string password)
+        => Client.PostAsync("/api/token", new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["grant_type"] = "password",
-            ["username"] = user.Username,
-            ["password"] = signInPassword ?? password,
+            ["username"] = username,
+            ["password"] = password,
         }));
-        return (user, response);
-    }
 
     public async Task<(ServerUser User, HttpClient Client)> SignedInAsync(bool admin)
     {

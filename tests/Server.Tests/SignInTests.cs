@@ -21,6 +21,20 @@ public class SignInTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task ForgottenPasswordIsResetWithTheSecretAndTheNewOneSignsIn()
+    {
+        var (user, _) = await server.CreateUserAndSignInAsync(admin: false, password: "old");
+        var users = server.Resolve<IUserService>();
+        await users.ForgetPasswordAsync(new ManicTimeUser(user.Username, passwordResetSecret: "reset"), default);
+        Assert.Equal(HttpStatusCode.BadRequest, (await server.SignInAsync(user.Username, "old")).StatusCode);
+
+        await users.ResetPasswordAsync(new ManicTimeUser(user.Username, null, "new", "t", "c", passwordResetSecret: "reset"), default);
+
+        var response = await server.SignInAsync(user.Username, "new");
+        Assert.NotNull((string)JObject.Parse(await response.Content.ReadAsStringAsync())["access_token"]);
+    }
+
+    [Fact]
     public async Task WrongPasswordGetsAnOAuthErrorAndNoToken()
     {
         var (_, response) = await server.CreateUserAndSignInAsync(admin: false, signInPassword: "wrong");

@@ -75,12 +75,12 @@ public class UserServiceTests
     public async Task PasswordResetUnlockLockAndForget()
     {
         var user = await Users.CreateUserAsync(Source(), default);
-        user.PasswordResetSecret = TripleDesCipher.Encrypt("reset");
-        await Database.SaveAsync(user, default);
+        Assert.Equal(PasswordHasher.EmptyPasswordHash, (await Users.ForgetPasswordAsync(new ManicTimeUser(user.Username, passwordResetSecret: "reset"), default)).Password);
 
         Assert.Null(await Users.ResetPasswordAsync(new ManicTimeUser(user.Username, null, "p1", "t", "c", passwordResetSecret: "wrong"), default));
         var reset = await Users.ResetPasswordAsync(new ManicTimeUser(user.Username, null, "p1", "t", "c", passwordResetSecret: "reset"), default);
         Assert.True(new PasswordHasher().VerifyPassword(reset.Password, "p1"));
+        Assert.Null(await Users.ResetPasswordAsync(new ManicTimeUser(user.Username, null, "p1", "t", "c", passwordResetSecret: "reset"), default));
         await Assert.ThrowsAsync<ArgumentException>(() => Users.ResetPasswordAsync(new ManicTimeUser(user.Username, password: "p1"), default));
 
         Assert.Null(await Users.UnlockUserAsync(new ManicTimeUser(user.Username, null, "p2", "t", "c", "wrong"), default));
@@ -89,7 +89,6 @@ public class UserServiceTests
         Assert.True(new PasswordHasher().VerifyPassword(unlocked.Password, "p2"));
 
         Assert.False((await Users.LockUserAsync(new ManicTimeUser(user.Username), default)).IsActive);
-        Assert.Equal(PasswordHasher.EmptyPasswordHash, (await Users.ForgetPasswordAsync(new ManicTimeUser(user.Username), default)).Password);
     }
 
     [Fact]

@@ -111,6 +111,7 @@ public class UserDatabase : DocumentStore<ServerUser>, IUserDatabase
             return null;
 
         user.Password = manicTimeUser.Password;
+        user.PasswordResetSecret = TripleDesCipher.Encrypt(manicTimeUser.PasswordResetSecret);
         return await SaveAsync(user, cancellationToken).ConfigureAwait(false);
     }
 
