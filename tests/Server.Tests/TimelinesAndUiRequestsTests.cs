@@ -2,6 +2,10 @@ using System.Dynamic;
 using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines;
 using Oblatix.ManicTime.Server.LegacyTimelines;
@@ -172,6 +176,19 @@ public class TimelinesAndUiRequestsTests(ServerFixture server)
         Assert.Equal(new Dictionary<string, object> { ["color"] = "blue", ["relatedActivityId"] = 5, ["notes"] = "notes" }, LegacyEntityTextDataHelper.GetValuesFromTextData(textData).ToDictionary());
         Assert.Null(LegacyEntityTextDataHelper.GetTextDataFromGroup("Unknown/Schema", "Group", other));
         Assert.Null(LegacyEntityTextDataHelper.GetTextDataFromGroup(ChangeLogSchemas.Tag.Type.Name, "Group", null));
+    }
+
+    [Fact]
+    public void EntityValuesAreWrittenAsAnObjectAndReadBackWithTheMvcJsonSettings()
+    {
+        var serializer = JsonSerializer.Create(server.Services.GetRequiredService<IOptions<MvcNewtonsoftJsonOptions>>().Value.SerializerSettings);
+        var values = new EntityValues { ["name"] = "F", ["folderId"] = 11L, ["isActive"] = true };
+        var json = new StringWriter();
+
+        serializer.Serialize(json, values);
+
+        Assert.Equal("""{"name":"F","folderId":11,"isActive":true}""", json.ToString());
+        Assert.Equal(values, serializer.Deserialize<EntityValues>(new JsonTextReader(new StringReader(json.ToString()))));
     }
 
     [Fact]

@@ -10,7 +10,15 @@ namespace Oblatix.ManicTime.Shared.Databases.Timelines;
 public class EntityValuesConverter : JsonConverter<EntityValues>
 {
     public override void WriteJson(JsonWriter writer, EntityValues value, JsonSerializer serializer)
-        => serializer.Serialize(writer, (Dictionary<string, object>)value);
+    {
+        writer.WriteStartObject();
+        foreach (var (name, item) in value)
+        {
+            writer.WritePropertyName(name);
+            serializer.Serialize(writer, item);
+        }
+        writer.WriteEndObject();
+    }
 
     public override EntityValues ReadJson(JsonReader reader, Type objectType, EntityValues existingValue, bool hasExistingValue, JsonSerializer serializer)
         => reader.TokenType == JsonToken.Null
