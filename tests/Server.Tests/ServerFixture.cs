@@ -84,9 +84,15 @@ public sealed class ServerFixture : IDisposable
 
     public Lazy<Task<HttpClient>> AdminClient => _adminClient ??= new(() => SignedInClientAsync(true));
 
-    public Lazy<Task<HttpClient>> UserClient => _userClient ??= new(() => SignedInClientAsync(false));
+    /// <summary>
+    /// The one plain user that the tests share: the trial licence has room for few active users.
+    /// </summary>
+    public Lazy<Task<(ServerUser User, HttpClient Client)>> PlainUser => _plainUser ??= new(() => SignedInAsync(false));
+
+    public Lazy<Task<HttpClient>> UserClient => _userClient ??= new(async () => (await PlainUser.Value).Client);
 
     private Lazy<Task<HttpClient>> _adminClient;
+    private Lazy<Task<(ServerUser User, HttpClient Client)>> _plainUser;
     private Lazy<Task<HttpClient>> _userClient;
 
     public IServiceProvider Services => new AutofacServiceProvider(Startup.Container);

@@ -63,7 +63,7 @@ public class TimelinesAndUiRequestsTests(ServerFixture server)
     [Fact]
     public async Task TeamsAndUsersForTagEditingFollowEditTimelinesOnTheTokenOrInTheTeam()
     {
-        var (plain, plainClient) = await server.SignedInAsync(false);
+        var (plain, plainClient) = await server.PlainUser.Value;
         var editedByPlain = await server.Resolve<IUserDatabase>().CreateAsync(new ServerUser { UserKey = Guid.NewGuid().ToString() }, default);
         var notEditedByPlain = await server.Resolve<IUserDatabase>().CreateAsync(new ServerUser { UserKey = Guid.NewGuid().ToString() }, default);
         var teams = server.Resolve<TeamDatabase>();
@@ -105,7 +105,7 @@ public class TimelinesAndUiRequestsTests(ServerFixture server)
         Assert.Equal((27900, 57600, 29700, false), ((int)header["averageStartTime"], (int)header["averageEndTime"], (int)header["averageDuration"], (bool)header["requiredPresenceEnabled"]));
         Assert.Equal(JTokenType.Null, header["totalLateForWork"]!.Type);
 
-        var (plain, plainClient) = await server.SignedInAsync(false);
+        var (plain, plainClient) = await server.PlainUser.Value;
         var hidden = JObject.Parse(await (await plainClient.PostAsync(path,
             Json($$"""{"from":"2026-03-01","to":"2026-03-31","userIds":["{{a.UserId}}","{{plain.UserId}}"],"daysOfWeek":""}"""))).Content.ReadAsStringAsync());
         Assert.Empty(hidden["items"]!);

@@ -4,6 +4,7 @@ using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.ConsoleWriting;
 using Oblatix.ManicTime.Shared.Logging;
 
 namespace Server.Shell;
@@ -31,7 +32,7 @@ public static class Program
 
         var controller = new WebHostController(settings, fileLoggerWriter, () => appTime.Elapsed);
         var url = controller.Initialize<Startup>(ServerStartupArguments.Parse(args), [], true);
-        Console.WriteLine("Listening on " + url);
+        ConsoleWriter.Info("Listening on " + url);
 
         controller.Stop(stopReason.Task.GetAwaiter().GetResult());
         controller.Shutdown();

@@ -40,7 +40,7 @@ public class AutofacConfigurator
         if (commandLogLevel != DatabaseCommandLoggingLevel.None)
             DatabaseCommandLog.Enable(Path.Combine(snapshot.LogsDir(), "DatabaseCommands.log"), commandLogLevel);
 
-        var documentDatabase = new DocumentDatabase(Path.Combine(snapshot.DataDir(), "ManicTimeServer.db"));
+        var documentDatabase = new DocumentDatabase(Path.Combine(snapshot.DataDir(), "Server.db"));
         _settings.UseStoreAsync(new SettingsScopeDatabase(documentDatabase), CancellationToken.None).GetAwaiter().GetResult();
 
         var builder = new ContainerBuilder();

@@ -11,7 +11,7 @@ public class FileLoggerWriter : ILoggerProvider
 
     public FileLoggerWriter(string logsDir, int daysToKeep = 30)
     {
-        _file = new DailyRollingFile(Path.Combine(logsDir, "ManicTimeServer.log"), daysToKeep);
+        _file = new DailyRollingFile(Path.Combine(logsDir, "Server.log"), daysToKeep);
     }
 
     public string CurrentFilePath => _file.GetFilePath(DateTime.Now.Date);

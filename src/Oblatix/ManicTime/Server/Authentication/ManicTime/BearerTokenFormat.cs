@@ -14,7 +14,7 @@ public class BearerTokenFormat
 
     public BearerTokenFormat(IDataProtectionProvider dataProtectionProvider, IGlobalAppSettingsSnapshot settings)
     {
-        _protector = dataProtectionProvider.CreateProtector("ManicTime.BearerToken");
+        _protector = dataProtectionProvider.CreateProtector("BearerToken");
         _settings = settings;
     }
 
