@@ -6,15 +6,22 @@ namespace Oblatix.ManicTime.Server.Teams;
 public class TeamMembersChecker(TeamDatabase teamDatabase, IUserAccessor userAccessor)
 {
     /// <summary>
-    /// The other members of the teams in which the current user holds the operation.
+    /// The teams in which the current user holds the operation.
     /// </summary>
-    public async Task<TeamMember[]> GetOtherTeamMembersCurrentUserIsAuthorizedAsync(Operation operation, CancellationToken cancellationToken)
+    public async Task<Team[]> GetTeamsCurrentUserIsAuthorizedAsync(Operation operation, CancellationToken cancellationToken)
     {
         var userId = userAccessor.User.UserId;
         return (await teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
             .Where(t => t.Members.Any(m => m.UserId == userId && m.Operations.Contains(operation)))
-            .SelectMany(t => t.Members)
-            .Where(m => m.UserId != userId)
             .ToArray();
     }
+
+    /// <summary>
+    /// The other members of the teams in which the current user holds the operation.
+    /// </summary>
+    public async Task<TeamMember[]> GetOtherTeamMembersCurrentUserIsAuthorizedAsync(Operation operation, CancellationToken cancellationToken)
+        => (await GetTeamsCurrentUserIsAuthorizedAsync(operation, cancellationToken).ConfigureAwait(false))
+            .SelectMany(t => t.Members)
+            .Where(m => m.UserId != userAccessor.User.UserId)
+            .ToArray();
 }

@@ -32,5 +32,11 @@ public class TeamDatabase(DocumentDatabase documentDatabase) : DocumentStore<Tea
         return team;
     }
 
+    /// <summary>
+    /// The user ids of the team's members; none when there is no such team.
+    /// </summary>
+    public async Task<int[]> GetMemberUserIdsAsync(int teamId, CancellationToken cancellationToken)
+        => (await GetAllAsync(cancellationToken).ConfigureAwait(false)).SingleOrDefault(t => t.Id == teamId)?.Members.Select(m => m.UserId).ToArray() ?? [];
+
     public IDisposable Subscribe(IObserver<TeamSaved> observer) => _teamSaved.Subscribe(observer);
 }

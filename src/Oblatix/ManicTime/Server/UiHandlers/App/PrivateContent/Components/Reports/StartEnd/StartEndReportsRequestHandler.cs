@@ -17,7 +17,7 @@ public class StartEndReportsRequestHandler(TeamDatabase teamDatabase, VisibleUse
     public async Task<StartEndReportsResponse> Handle(StartEndReportsRequest request, CancellationToken cancellationToken)
     {
         var userIds = request.TeamId is { } teamId
-            ? (await teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).SingleOrDefault(t => t.Id == teamId)?.Members.Select(m => m.UserId).ToArray() ?? []
+            ? await teamDatabase.GetMemberUserIdsAsync(teamId, cancellationToken).ConfigureAwait(false)
             : request.UserIds is { Length: > 0 } ? request.UserIds.Select(int.Parse).ToArray() : [userAccessor.User.UserId];
         var users = await visibleUsersChecker.GetUsersVisibleToCurrentUserAsync(userIds, cancellationToken).ConfigureAwait(false);
 

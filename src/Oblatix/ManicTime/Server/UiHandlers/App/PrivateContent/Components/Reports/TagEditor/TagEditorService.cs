@@ -51,7 +51,7 @@ public class TagEditorService(ITimelineService timelineService, TeamDatabase tea
     {
         var editable = await GetEditableUserIdsAsync(cancellationToken).ConfigureAwait(false);
         var asked = teamId is { } id
-            ? (await teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).SingleOrDefault(t => t.Id == id)?.Members.Select(m => m.UserId) ?? []
+            ? await teamDatabase.GetMemberUserIdsAsync(id, cancellationToken).ConfigureAwait(false)
             : [userId ?? userAccessor.User.UserId];
         return asked.Where(editable.Contains).Distinct().ToArray();
     }
@@ -61,11 +61,10 @@ public class TagEditorService(ITimelineService timelineService, TeamDatabase tea
     /// </summary>
     public async Task<int[]> GetTeamIdsForTagEditingAsync(CancellationToken cancellationToken)
     {
-        var everyTeam = authorizationTokenAccessor.Token.IsAuthorized(Operation.EditTimelines);
-        return (await teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
-            .Where(t => everyTeam || t.Members.Any(m => m.UserId == userAccessor.User.UserId && m.Operations.Contains(Operation.EditTimelines)))
-            .Select(t => t.Id)
-            .ToArray();
+        var teams = authorizationTokenAccessor.Token.IsAuthorized(Operation.EditTimelines)
+            ? await teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)
+            : await teamMembersChecker.GetTeamsCurrentUserIsAuthorizedAsync(Operation.EditTimelines, cancellationToken).ConfigureAwait(false);
+        return teams.Select(t => t.Id).ToArray();
     }
 
     /// <summary>
