@@ -1,3 +1,4 @@
+using System.Reactive.Disposables;
 using Oblatix.ManicTime.Server.Security;
 
 namespace Oblatix.ManicTime.Server.DependencyInjection;
@@ -16,11 +17,6 @@ public class UserContextScopeFactory : IUserContextScopeFactory
     {
         var previous = UserContext.Current;
         UserContext.Current = userContext;
-        return new Scope(() => UserContext.Current = previous);
-    }
-
-    private sealed class Scope(Action restore) : IDisposable
-    {
-        public void Dispose() => restore();
+        return Disposable.Create(() => UserContext.Current = previous);
     }
 }

@@ -1,3 +1,4 @@
+using System.Reactive.Disposables;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared.DocumentDb;
 
@@ -68,7 +69,7 @@ public class GlobalAppSettings
         lock (_syncRoot)
             _subscribers.Add(callback);
 
-        return new Subscription(() => { lock (_syncRoot) _subscribers.Remove(callback); });
+        return Disposable.Create(() => { lock (_syncRoot) _subscribers.Remove(callback); });
     }
 
     private JObject Merge(SettingsScope[] scopes, (SettingsScope Scope, JObject Values)? replaced)
@@ -163,11 +164,6 @@ public class GlobalAppSettings
         public void Dispose()
         {
         }
-    }
-
-    private class Subscription(Action dispose) : IDisposable
-    {
-        public void Dispose() => dispose();
     }
 }
 

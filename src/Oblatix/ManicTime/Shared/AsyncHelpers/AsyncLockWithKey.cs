@@ -1,3 +1,5 @@
+using System.Reactive.Disposables;
+
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
 /// <summary>
@@ -28,7 +30,7 @@ public class AsyncLockWithKey(bool removeReleasedKeys)
             throw;
         }
 
-        return new Releaser(() => Leave(key, true));
+        return Disposable.Create(() => Leave(key, true));
     }
 
     private void Leave(string key, bool release)
@@ -43,10 +45,5 @@ public class AsyncLockWithKey(bool removeReleasedKeys)
             else
                 _locks[key] = (entry.Semaphore, entry.Users - 1);
         }
-    }
-
-    private sealed class Releaser(Action release) : IDisposable
-    {
-        public void Dispose() => release();
     }
 }
