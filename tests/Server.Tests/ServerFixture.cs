@@ -80,9 +80,7 @@ public sealed class ServerFixture : IDisposable
         return (user, new HttpClient { BaseAddress = new Uri(Url), DefaultRequestHeaders = { Authorization = new("Bearer", token) } });
     }
 
-    public async Task<HttpClient> SignedInClientAsync(bool admin) => (await SignedInAsync(admin)).Client;
-
-    public Lazy<Task<HttpClient>> AdminClient => _adminClient ??= new(() => SignedInClientAsync(true));
+    public Lazy<Task<HttpClient>> AdminClient => _adminClient ??= new(async () => (await SignedInAsync(true)).Client);
 
     /// <summary>
     /// The one plain user that the tests share: the trial licence has room for few active users.
