@@ -57,6 +57,10 @@ public class SettingsPagesTests(ServerFixture server)
         Assert.Equal(ClientValidStatus.Invalid, await Check("nobody@example.com"));
         Assert.Equal(ClientValidStatus.UserLocked, await Check("Locked@example.com"));
         Assert.Equal(ClientValidStatus.Valid, await Check("active@example.com"));
+
+        var user = await server.UserClient.Value;
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync("/ui-api/setup", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/ui-api/setup/checkUser?clientUsername=active@example.com")).StatusCode);
     }
 
     [Fact]

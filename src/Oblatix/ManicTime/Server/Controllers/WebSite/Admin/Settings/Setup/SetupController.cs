@@ -60,6 +60,8 @@ public class SetupController : Controller
 		bool updateClientPassword,
 		CancellationToken cancellationToken)
 	{
+		_authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
 		if (string.IsNullOrEmpty(clientUsername))
 		{
 			return ClientValidStatus.Invalid;
@@ -107,6 +109,8 @@ public class SetupController : Controller
 	[HttpPost("")]
 	public object Post(CancellationToken cancellationToken)
 	{
+		_authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
 		Response.ContentType = MediaTypes.ApplicationJson;
 		Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
