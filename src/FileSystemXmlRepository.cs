@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Xml;
 using System.Xml.Linq;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Shared;
@@ -69,8 +71,8 @@ internal class FileSystemXmlRepository : IXmlRepository
     }
 
     /// <summary>
-    /// Returns null on any failure and deletes the file, so a key that no longer decrypts, for
-    /// example after the AES key changes, is lost for good.
+    /// Returns null on any failure. A file whose content does not decrypt, for example after the
+    /// AES key changes, is deleted and lost for good; a file that cannot be read now is kept.
     /// </summary>
     private XElement? TryReadEncryptedNode(string filename)
     {
@@ -84,7 +86,8 @@ internal class FileSystemXmlRepository : IXmlRepository
         {
             _logger.LogError(e, Resources.ManicTime_Unable_to_decrypt_file__0__with_data_protection_keys__Skipping_file_, filename);
             
-            File.Delete(filename);
+            if (e is CryptographicException or XmlException)
+                File.Delete(filename);
             
             return null;
         }

@@ -65,15 +65,19 @@ public class ServerProcessTests
     }
 
     [Fact]
-    public async Task UnreadableKeyFileIsDroppedWithLoggedError()
+    public async Task UnreadableKeyFileIsDroppedWithLoggedErrorAndALockedOneIsKept()
     {
         Directory.CreateDirectory(KeysDir);
         var badFile = Path.Combine(KeysDir, "key-bad.dp");
         File.WriteAllText(badFile, "not encrypted");
+        var lockedFile = Path.Combine(KeysDir, "key-locked.dp");
+        File.WriteAllText(lockedFile, "not encrypted");
 
-        await RunAsync(_ => Task.CompletedTask);
+        using (File.Open(lockedFile, FileMode.Open, FileAccess.Read, FileShare.None))
+            await RunAsync(_ => Task.CompletedTask);
 
         Assert.False(File.Exists(badFile));
+        Assert.True(File.Exists(lockedFile));
         Assert.Contains("Unable to decrypt file " + badFile, ReadLogs());
     }
 
