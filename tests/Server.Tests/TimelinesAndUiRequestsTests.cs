@@ -146,7 +146,8 @@ public class TimelinesAndUiRequestsTests(ServerFixture server)
 
         Assert.Equal("https://example.com/mt/api/timelines/k/activities?fromTime=2026-01-02T03:04:05&toTime=2026-01-03T00:00:00&updatedAfterTimestamp=7",
             uris.TimelineUpdatedActivities("k", new DateTime(2026, 1, 2, 3, 4, 5), new DateTime(2026, 1, 3), new RandomSequence(7)));
-        Assert.Equal("https://example.com/mt/api/timelines/k/activities", uris.TimelineUpdatedActivities("k", default, default, null));
+        Assert.Equal("https://example.com/mt/api/timelines/k/activities?fromTime=2026-01-02T03:04:05&toTime=2026-01-03T00:00:00",
+            uris.TimelineUpdatedActivities("k", new DateTime(2026, 1, 2, 3, 4, 5), new DateTime(2026, 1, 3), null));
         Assert.Equal("https://example.com/mt/api/screenshots/e/list?updatedAfterTimestamp=9", uris.ListScreenshotsUpdates("e", "9"));
 
         var home = JObject.Parse(await server.Client.GetStringAsync("/api"));

@@ -73,10 +73,9 @@ public class Uris : IUris
 
 	public string TimelineUpdatedActivities(string timelineKey, DateTime fromTime, DateTime toTime, RandomSequence? updatedAfterTimestamp)
 	{
-		// Without a timestamp the link has no query string, so the Replace calls below find
-		// nothing to change.
+		// Without a timestamp the link carries only the from and to times.
 		string uri = updatedAfterTimestamp is null
-			? TimelineActivities(timelineKey)
+			? CreateUri($"timelines/{timelineKey}/activities", "fromTime", "toTime")
 			: CreateUri($"timelines/{timelineKey}/activities", "fromTime", "toTime", "updatedAfterTimestamp");
 
 		// Times use XML format with no zone conversion, e.g. 2020-01-02T03:04:05 for an
