@@ -132,6 +132,31 @@ public class UserServiceTests
 
         var names = (await Database.GetAllUsersAsync(default)).Select(u => u.Username).ToArray();
         Assert.Equal(new[] { "dup@example.com", "DUP@example.com_old", "Dup@example.com_old1" }, names);
+
+        for (var i = 0; i < 2; i++)
+            await Database.CreateAsync(new ServerUser { Username = "DOMAIN\\same", UserKey = "S-" + i }, default);
+        using (var updater = await _container.Resolve<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync())
+        {
+            updater.Set("authentication.type", "Windows");
+            await updater.CommitAsync();
+        }
+        using var scope = _container.BeginLifetimeScope(b =>
+        {
+            b.RegisterInstance<IWindowsUserFinder>(new DirectoryWithEveryName());
+            b.RegisterType<UserService>().As<IUserService>();
+        });
+
+        await scope.Resolve<IUserService>().RenameDuplicateUsernames(default);
+
+        names = (await Database.GetAllUsersAsync(default)).Select(u => u.Username).ToArray();
+        Assert.Equal(new[] { "DOMAIN\\same", "DOMAIN\\same_old" }, names[3..]);
+    }
+
+    private class DirectoryWithEveryName : IWindowsUserFinder
+    {
+        public WindowsUser Find(string username) => new("S-1-5-21-1", username);
+        public WindowsUser FindBySecurityId(string securityIdentifier) => null;
+        public Task<UserDetails> GetUserDetailsAsync(string securityIdentifier, CancellationToken cancellationToken) => Task.FromResult<UserDetails>(null);
     }
 
     [Fact]

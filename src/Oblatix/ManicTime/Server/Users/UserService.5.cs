@@ -80,7 +80,7 @@ namespace Oblatix.ManicTime.Server.Users
                 foreach (var (username, duplicates) in grouped)
                 {
                     var windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows" ? _windowsUserFinder.Find(username) : null;
-                    var activeUser = windowsUser != null ? duplicates.SingleOrDefault(x => x.Username == windowsUser.Username) ?? duplicates[0] : duplicates[0];
+                    var activeUser = windowsUser != null ? duplicates.FirstOrDefault(x => x.Username == windowsUser.Username) ?? duplicates[0] : duplicates[0];
                     int count = 0;
                     foreach (var other in duplicates.Where(x => x != activeUser))
                     {
