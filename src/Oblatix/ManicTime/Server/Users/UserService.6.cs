@@ -80,7 +80,7 @@ public partial class UserService : IUserService
             throw new ArgumentException("UnlockUser arguments are missing.");
         }
 
-        var databaseUser = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None).ConfigureAwait(false)).SingleOrDefault();
+        var databaseUser = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
         if (databaseUser == null || databaseUser.LockSecret == null || !LockSecretMatches(TripleDesCipher.Decrypt(databaseUser.LockSecret), manicTimeUser.LockSecret))
         {
             return null;

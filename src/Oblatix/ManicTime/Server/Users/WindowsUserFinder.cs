@@ -69,7 +69,7 @@ namespace Oblatix.ManicTime.Server.Users
                             return userDetails;
                     }
                 }
-                catch(Exception e)
+                catch(Exception e) when (e is not OperationCanceledException)
                 {
                     ApplicationLog.WriteError(e);
                 }
@@ -85,7 +85,7 @@ namespace Oblatix.ManicTime.Server.Users
             {
                 using(var principalContext = new PrincipalContext(contextType))
                 {
-                    var principal = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
+                    using var principal = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
                     if(principal != null)
                     {
                         // Falls back to the account name when there is no display name; e-mail may

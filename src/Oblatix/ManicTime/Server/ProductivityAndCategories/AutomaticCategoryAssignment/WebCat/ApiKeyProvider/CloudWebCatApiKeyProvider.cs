@@ -44,7 +44,7 @@ namespace Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAs
                     // an unchanged key stay silent.
                     if (_apiKey != oldApiKey)
                     {
-                        _logger.LogInformation(_apiKey == "" ? "WebCat API key is not set" : "WebCat API key has been set");
+                        _logger.LogInformation(string.IsNullOrEmpty(_apiKey) ? "WebCat API key is not set" : "WebCat API key has been set");
                     }
                     // Cleared inside the lock, so a change notification arriving later sets it
                     // again and is not lost.
