@@ -22,7 +22,7 @@ class Cipher : ICipher
         return TripleDesCipher.Decrypt(value);
     }
 
-    public string? DOrNull(string value)
+    public string? DecryptOrNull(string value)
     {
         try
         {

@@ -36,10 +36,10 @@ internal class DocumentRevisionProvider
 
             // Picks the smallest UpdatedUtcTime, so the key stays the same as later syncs add
             // documents.
-            var lastDocument = metadata.MinBy(a => a.UpdatedUtcTime);
+            var earliestDocument = metadata.MinBy(a => a.UpdatedUtcTime);
 
-            var lastDateOnly = lastDocument?.UpdatedUtcTime is { } timestamp ? DateOnly.FromDateTime(timestamp) : (DateOnly?) null;
-            if (lastDateOnly == null)
+            var earliestDate = earliestDocument?.UpdatedUtcTime is { } timestamp ? DateOnly.FromDateTime(timestamp) : (DateOnly?) null;
+            if (earliestDate == null)
             {
                 // No synchronization metadata yet yields a null key, and that null is cached as
                 // well.
@@ -49,7 +49,7 @@ internal class DocumentRevisionProvider
             {
                 // DayNumber is an int, giving 4 bytes in machine byte order; a day maps to the
                 // same key on every run.
-                var bytes = BitConverter.GetBytes(lastDateOnly.Value.DayNumber);
+                var bytes = BitConverter.GetBytes(earliestDate.Value.DayNumber);
                 _apiKey = GenerateApiKey(bytes);
             }
 
@@ -59,13 +59,13 @@ internal class DocumentRevisionProvider
         return _apiKey;
     }
 
-    private string GenerateApiKey(byte[] a)
+    private string GenerateApiKey(byte[] dayBytes)
     {
         using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(_version));
-        var hash = hmac.ComputeHash(a);
+        var hash = hmac.ComputeHash(dayBytes);
 
         // The layout is base64(4 day bytes) + "-" + base64(32-byte HMAC). That is 8 + 1 + 44 = 53
         // characters.
-        return Convert.ToBase64String(a) + "-" + Convert.ToBase64String(hash);
+        return Convert.ToBase64String(dayBytes) + "-" + Convert.ToBase64String(hash);
     }
 }

@@ -25,33 +25,33 @@ internal static class TripleDesCipher
     private static Func<byte[]> _getKey;
     private static Func<byte[]> _getIv;
 
-    internal static void SetKey(byte[] a)
+    internal static void SetKey(byte[] key)
     {
-        _getKey = () => a;
+        _getKey = () => key;
     }
 
-    internal static void SetIv(byte[] a)
+    internal static void SetIv(byte[] iv)
     {
-        _getIv = () => a;
+        _getIv = () => iv;
     }
 
-    internal static string Encrypt(string a)
+    internal static string Encrypt(string plainText)
     {
         EnsureInitialized();
         using (var tripleDes = TripleDES.Create())
         using (var encryptor = tripleDes.CreateEncryptor(_getKey(), _getIv())) {
-            byte[] inputBytes = Encoding.UTF8.GetBytes(a);
+            byte[] inputBytes = Encoding.UTF8.GetBytes(plainText);
             byte[] encryptedBytes = encryptor.TransformFinalBlock(inputBytes, 0, inputBytes.Length);
             return Convert.ToBase64String(encryptedBytes);
         }
     }
 
-    internal static string Decrypt(string a)
+    internal static string Decrypt(string cipherText)
     {
         EnsureInitialized();
         using (var tripleDes = TripleDES.Create())
         using (var decryptor = tripleDes.CreateDecryptor(_getKey(), _getIv())) {
-            byte[] inputBytes = Convert.FromBase64String(a);
+            byte[] inputBytes = Convert.FromBase64String(cipherText);
             byte[] decryptedBytes = decryptor.TransformFinalBlock(inputBytes, 0, inputBytes.Length);
             return Encoding.UTF8.GetString(decryptedBytes);
         }

@@ -151,14 +151,14 @@ public class SettingsPartsTests
     {
         Assert.Equal("kAFQmDzST7DWlj99KOF/cg==", LicenseKeyHashGenerator.GenerateHash("abc"));
 
-        Assert.Equal(new byte[] { 0, 1, 31 }, HexDecoder.DecodeHex("Ab7"));
-        Assert.Null(HexDecoder.DecodeHex(null));
-        Assert.Throws<ArgumentException>(() => HexDecoder.DecodeHex("1"));
+        Assert.Equal(new byte[] { 0, 1, 31 }, Base32Decoder.DecodeBase32("Ab7"));
+        Assert.Null(Base32Decoder.DecodeBase32(null));
+        Assert.Throws<ArgumentException>(() => Base32Decoder.DecodeBase32("1"));
 
         TestKeys.EnsureLoaded();
         var cipher = new Cipher();
         Assert.Equal("value", cipher.Decrypt(cipher.Encrypt("value")));
-        Assert.Equal("value", cipher.DOrNull(cipher.Encrypt("value")));
-        Assert.Null(cipher.DOrNull(Convert.ToBase64String(new byte[5])));
+        Assert.Equal("value", cipher.DecryptOrNull(cipher.Encrypt("value")));
+        Assert.Null(cipher.DecryptOrNull(Convert.ToBase64String(new byte[5])));
     }
 }

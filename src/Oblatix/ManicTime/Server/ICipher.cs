@@ -9,5 +9,5 @@ public interface ICipher
     /// <summary>
     /// Null for a value that does not decrypt.
     /// </summary>
-    string DOrNull(string value);
+    string DecryptOrNull(string value);
 }

@@ -5,7 +5,7 @@ using System.Linq;
 /// <summary>
 /// Convert base 32 strings to byte arrays
 /// </summary>
-internal static class HexDecoder
+internal static class Base32Decoder
 {
     /// <summary>
     /// Maps each base 32 character to its position in the alphabet: 'A' is 0, 'Z' is 25, '2' is 26
@@ -17,7 +17,7 @@ internal static class HexDecoder
     /// <summary>
     /// Convert a base32 string to a byte array.
     /// </summary>
-    public static byte[] DecodeHex(string data)
+    public static byte[] DecodeBase32(string data)
     {
         // A null input gives null, not an empty array; an empty string gives an empty array.
         if (data == null) return null;
