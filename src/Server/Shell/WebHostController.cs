@@ -52,14 +52,14 @@ namespace Server.Shell
                     });
 
                     ExecuteAndLogError(() => {
-                        if (_webHost is IDisposable d) {
-                            d.Dispose();
+                        if (_webHost is IDisposable disposable) {
+                            disposable.Dispose();
                             _webHost = null;
                         }
                     });
 
                     ExecuteAndLogError(() => {
-                        using (CancellationTokenSource cancellationTokenSource = new CancellationTokenSource((int) TimeSpan.FromMinutes(3).TotalMilliseconds))
+                        using (CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromMinutes(3)))
                             _startupServiceController?.StopAllServicesAsync(TimeSpan.FromMinutes(1), cancellationTokenSource.Token).Wait(cancellationTokenSource.Token);
                     });
                 }
@@ -71,10 +71,10 @@ namespace Server.Shell
             }
         }
 
-        private void ExecuteAndLogError(Action a)
+        private void ExecuteAndLogError(Action action)
         {
             try {
-                a();
+                action();
             }
             catch (Exception e) {
                 ApplicationLog.WriteError(e);

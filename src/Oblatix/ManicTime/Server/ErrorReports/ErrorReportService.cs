@@ -46,10 +46,10 @@ public class ErrorReportService : IErrorReportService
 
     private string Serialize(ErrorReport error)
     {
-        using var m = new MemoryStream();
-        var s = new DataContractSerializer(typeof(ErrorReport));
-        s.WriteObject(m, error);
-        return new UTF8Encoding(false).GetString(m.ToArray());
+        using var memoryStream = new MemoryStream();
+        var serializer = new DataContractSerializer(typeof(ErrorReport));
+        serializer.WriteObject(memoryStream, error);
+        return new UTF8Encoding(false).GetString(memoryStream.ToArray());
     }
 
     private Error CreateError(string errorDetails)

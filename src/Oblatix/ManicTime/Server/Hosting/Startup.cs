@@ -76,61 +76,61 @@ public class Startup
 
         var mvcService = services
             .AddControllersWithViews()
-            .AddNewtonsoftJson(a =>
+            .AddNewtonsoftJson(options =>
             {
-                a.SerializerSettings.NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore;
-                a.SerializerSettings.DateParseHandling = Newtonsoft.Json.DateParseHandling.None;
-                a.SerializerSettings.Converters = new Newtonsoft.Json.JsonConverter[]
+                options.SerializerSettings.NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore;
+                options.SerializerSettings.DateParseHandling = Newtonsoft.Json.DateParseHandling.None;
+                options.SerializerSettings.Converters = new Newtonsoft.Json.JsonConverter[]
                 {
                     new EntityValuesConverter(),
                     new DateOnlyNewtonsoftJsonConverter(),
                     new TimeOnlyNewtonsoftJsonConverter(),
                 };
             })
-            .AddMvcOptions(a =>
+            .AddMvcOptions(options =>
             {
-                var f = a.InputFormatters.OfType<NewtonsoftJsonInputFormatter>().First();
-                f.SupportedMediaTypes.Add("application/vnd.manictime.v2+json");
-                f.SupportedMediaTypes.Add("application/vnd.manictime.v3+json");
+                var jsonInputFormatter = options.InputFormatters.OfType<NewtonsoftJsonInputFormatter>().First();
+                jsonInputFormatter.SupportedMediaTypes.Add("application/vnd.manictime.v2+json");
+                jsonInputFormatter.SupportedMediaTypes.Add("application/vnd.manictime.v3+json");
 
-                var g = a.OutputFormatters.OfType<NewtonsoftJsonOutputFormatter>().First();
-                g.SupportedMediaTypes.Add("application/vnd.manictime.v2+json");
-                g.SupportedMediaTypes.Add("application/vnd.manictime.v3+json");
+                var jsonOutputFormatter = options.OutputFormatters.OfType<NewtonsoftJsonOutputFormatter>().First();
+                jsonOutputFormatter.SupportedMediaTypes.Add("application/vnd.manictime.v2+json");
+                jsonOutputFormatter.SupportedMediaTypes.Add("application/vnd.manictime.v3+json");
 
-                a.Filters.Add(new ActionProfilerFilter());
+                options.Filters.Add(new ActionProfilerFilter());
 
-                a.Filters.Add(new Controllers.ControllerAuthorizationFilter());
+                options.Filters.Add(new Controllers.ControllerAuthorizationFilter());
             });
        
 		services.AddSignalR();
 
-		ApplicationParts.Each(a => mvcService.AddApplicationPart(a));
+		ApplicationParts.Each(assembly => mvcService.AddApplicationPart(assembly));
 
-        services.Configure<RazorViewEngineOptions>(a =>
+        services.Configure<RazorViewEngineOptions>(options =>
         {
-            a.ViewLocationFormats.Clear();
-            a.ViewLocationFormats.Add("/Views/{0}.cshtml");
+            options.ViewLocationFormats.Clear();
+            options.ViewLocationFormats.Add("/Views/{0}.cshtml");
         });
 		
-		services.AddResponseCompression(a =>
+		services.AddResponseCompression(options =>
         {
-            a.EnableForHttps = true;
-            a.MimeTypes = ResponseCompressionDefaults.MimeTypes.Append("application/vnd.manictime.v2+json").Append("application/vnd.manictime.v3+json");
+            options.EnableForHttps = true;
+            options.MimeTypes = ResponseCompressionDefaults.MimeTypes.Append("application/vnd.manictime.v2+json").Append("application/vnd.manictime.v3+json");
         });
 
         services.AddSingleton<IHttpContextAccessor, HttpContextAccessor>();
 
         _spaRootPath = Path.Combine(Paths.ApplicationDir, "ClientApp", "dist");
-        services.AddSpaStaticFiles(a =>
+        services.AddSpaStaticFiles(options =>
         {
-            a.RootPath = _spaRootPath;
+            options.RootPath = _spaRootPath;
             
-            ApplicationLog.WriteInfo("SPA root path set: " + a.RootPath);
+            ApplicationLog.WriteInfo("SPA root path set: " + options.RootPath);
         });
 
-        var f = Container.Resolve<IGlobalAppSettingsSnapshot>();
+        var settingsSnapshot = Container.Resolve<IGlobalAppSettingsSnapshot>();
 
-        switch (f.AuthenticationType())
+        switch (settingsSnapshot.AuthenticationType())
         {
             case "ManicTime":
                 services.AddManicTimeAuthentication(Container);
@@ -175,14 +175,14 @@ public class Startup
         
         if (env.IsDevelopment())
         {
-            app.UseWhen(a => !Controllers.Api.ApiHelper.IsJavascriptRequest(a.Request), a => a.UseDeveloperExceptionPage());
+            app.UseWhen(context => !Controllers.Api.ApiHelper.IsJavascriptRequest(context.Request), branch => branch.UseDeveloperExceptionPage());
         }
 
         app.UseStaticFiles(new StaticFileOptions
         {
-            OnPrepareResponse = a => 
+            OnPrepareResponse = responseContext => 
             {
-                var headers = a.Context.Response.GetTypedHeaders();
+                var headers = responseContext.Context.Response.GetTypedHeaders();
                 headers.CacheControl = new CacheControlHeaderValue { MaxAge = TimeSpan.FromDays(365) };
             }
         });
@@ -196,10 +196,10 @@ public class Startup
 
         if (settingSnapshot.ManicTimeAuthenticationEnabled())
         {
-            app.UseWhen(a => Controllers.Api.ApiHelper.IsApiRequest(a.Request), a =>
+            app.UseWhen(context => Controllers.Api.ApiHelper.IsApiRequest(context.Request), branch =>
             {
-                a.UseMiddleware<RopcgMiddleware>(Microsoft.Extensions.Options.Options.Create(new RopcgOptions { TokenPath = "/api/token" }));
-                a.UseMiddleware<RopcgResponseMiddleware>();
+                branch.UseMiddleware<RopcgMiddleware>(Microsoft.Extensions.Options.Options.Create(new RopcgOptions { TokenPath = "/api/token" }));
+                branch.UseMiddleware<RopcgResponseMiddleware>();
             });
         }
         
@@ -235,21 +235,21 @@ public class Startup
         
         app.UseMiddleware<ResponseHeadersMiddleware>();
 
-        app.UseEndpoints(a => a.MapControllers());
+        app.UseEndpoints(endpoints => endpoints.MapControllers());
 
-		app.Map("/plugins", a => a.UsePluginStaticFiles()); 
+		app.Map("/plugins", branch => branch.UsePluginStaticFiles()); 
 
         app.UseClientEvents();
 
-        app.UseSpa(b =>
+        app.UseSpa(spa =>
         {
             if (env.IsDevelopment())
             {
-                b.UseProxyToSpaDevelopmentServer("http://localhost:4200");
+                spa.UseProxyToSpaDevelopmentServer("http://localhost:4200");
             }
             else
             {
-                b.ConfigureSpaFileServing(b.Options, httpContextAccessor, _spaRootPath);
+                spa.ConfigureSpaFileServing(spa.Options, httpContextAccessor, _spaRootPath);
             }
         });
     }

@@ -36,9 +36,9 @@ public static class LegacyEntityTextDataHelper
         }
     }
 
-    public static string? GetTextDataFromActivity(string schemaName, string entityTypeName, int? relactedActivityId, string? activityNotes, ExpandoObject? other)
+    public static string? GetTextDataFromActivity(string schemaName, string entityTypeName, int? relatedActivityId, string? activityNotes, ExpandoObject? other)
     {
-        return GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+        return GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
     }
 
     public static string? GetTextDataFromGroup(string schemaName, string entityTypeName, ExpandoObject? other)
@@ -50,11 +50,11 @@ public static class LegacyEntityTextDataHelper
     /// Returns null when there is nothing to write or the schema has no text data root; callers
     /// must treat null as "no text data".
     /// </summary>
-    private static string? GetTextData(string schemaName, string entityTypeName, int? relactedActivityId, string? activityNotes, ExpandoObject? other)
+    private static string? GetTextData(string schemaName, string entityTypeName, int? relatedActivityId, string? activityNotes, ExpandoObject? other)
     {
         if (other == null || !other.Any())
         {
-            if (relactedActivityId == null && activityNotes == null)
+            if (relatedActivityId == null && activityNotes == null)
             {
                 return null;
             }
@@ -68,9 +68,9 @@ public static class LegacyEntityTextDataHelper
         }
 
         var allValues = other ?? Enumerable.Empty<KeyValuePair<string, object?>>();
-        if (relactedActivityId != null)
+        if (relatedActivityId != null)
         {
-            allValues = allValues.Append(new KeyValuePair<string, object?>("RelatedActivityId", relactedActivityId.Value));
+            allValues = allValues.Append(new KeyValuePair<string, object?>("RelatedActivityId", relatedActivityId.Value));
         }
 
         if (activityNotes != null)

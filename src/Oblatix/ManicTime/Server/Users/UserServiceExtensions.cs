@@ -15,8 +15,8 @@ namespace Oblatix.ManicTime.Server.Users
         public static async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(
             this IUserService userService, ServerUser user, int currentUserId, CancellationToken cancellationToken = new())
         {
-            var dic = await userService.GetAllowedOperationsAsync(new [] {user}, currentUserId, cancellationToken).ConfigureAwait(false);
-            return dic.Single().Value;
+            var allowedOperations = await userService.GetAllowedOperationsAsync(new [] {user}, currentUserId, cancellationToken).ConfigureAwait(false);
+            return allowedOperations.Single().Value;
         }
     }
 }

@@ -102,7 +102,7 @@ namespace Oblatix.ManicTime.Server.Database.Logging
                         ApplicationLog.WriteError(ex);
                     }
                 }
-            }).ContinueWith(HandleLoggingStart);
+            }).ContinueWith(HandleLoggingEnded);
 
             ApplicationLog.WriteInfo("Database command log enabled ({0})", LoggingLevel);
         }
@@ -111,7 +111,7 @@ namespace Oblatix.ManicTime.Server.Database.Logging
         /// Runs when the writer loop ends for any reason. Turning the level back to None stops new
         /// entries from queuing with no reader.
         /// </summary>
-        private static void HandleLoggingStart(Task task)
+        private static void HandleLoggingEnded(Task task)
         {
             LoggingLevel = DatabaseCommandLoggingLevel.None;
 

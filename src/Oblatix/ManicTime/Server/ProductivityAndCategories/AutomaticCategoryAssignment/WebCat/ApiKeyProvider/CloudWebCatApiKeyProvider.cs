@@ -62,7 +62,7 @@ namespace Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAs
             _appSettingsSubscription.Dispose();
         }
 
-        private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot a)
+        private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot snapshot)
         {
             lock (_syncRoot)
             {

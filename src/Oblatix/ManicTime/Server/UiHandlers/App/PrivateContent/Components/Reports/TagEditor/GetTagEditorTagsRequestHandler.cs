@@ -107,43 +107,43 @@ public class GetTagEditorTagsRequestHandler : IRequestHandler<GetTagEditorTagsRe
             //believe this can be null in some cases
             if (tagEditorData is not null)
             {
-                tags.AddRange(tagEditorData.Tags.Select(a => TagEditorTagModel.FromTagEditorTags(a, userId)));
+                tags.AddRange(tagEditorData.Tags.Select(tag => TagEditorTagModel.FromTagEditorTags(tag, userId)));
                 tagCombinations.AddRange(
-                    tagEditorData.TagCombinations.Select(a =>
-                        TagEditorTagCombinationModel.FromTagEditorTagCombinations(a, userId)));
+                    tagEditorData.TagCombinations.Select(tagCombination =>
+                        TagEditorTagCombinationModel.FromTagEditorTagCombinations(tagCombination, userId)));
             }
         }
 
         // Combinations are merged across users by combination text and billable flag, so the same
         // text billable and non-billable stays as two entries.
-        var grouppedTagCombinations = tagCombinations.GroupBy(a => (a.Tag.TagCombination, a.Tag.IsBillable));
+        var groupedTagCombinations = tagCombinations.GroupBy(x => (x.Tag.TagCombination, x.Tag.IsBillable));
 
         var tagCombinationModels =
-            grouppedTagCombinations.Select(a =>
+            groupedTagCombinations.Select(group =>
             {
                 // Tag details, key and CommonId come from the first user's entry in each group;
                 // the other users' values are dropped.
-                var combination = a.First().Tag;
+                var combination = group.First().Tag;
 
                 // The merged entry keeps the latest use and sums uses and time, e.g. uses 3 and 5
                 // with times 10 and 20 give 8 uses and 30.
-                return new TagEditorTagCombinationModel(combination, a.Max(d => d.LastUsedTime),
-                    a.Sum(e => e.NumberOfUses), a.Sum(f => f.TotalTime), a.First().CommonId);
+                return new TagEditorTagCombinationModel(combination, group.Max(x => x.LastUsedTime),
+                    group.Sum(x => x.NumberOfUses), group.Sum(x => x.TotalTime), group.First().CommonId);
             }).ToArray();
 
 
         // Tags merge by Name alone, so tags with the same name but different key, color or icon
         // collapse into the first one seen.
-        var grouppedTags = tags.GroupBy(a => a.Name);
+        var groupedTags = tags.GroupBy(x => x.Name);
 
-        var tagModels = grouppedTags.Select(a =>
+        var tagModels = groupedTags.Select(group =>
         {
-            var tag = a.First();
+            var tag = group.First();
 
-            var lastUsedTime = a.Max(d => d.LastUsedTime);
-            var numberOfUses = a.Sum(e => e.NumberOfUses);
-            var totalTime = a.Sum(f => f.TotalTime);
-            var commonId = a.First().CommonId;
+            var lastUsedTime = group.Max(x => x.LastUsedTime);
+            var numberOfUses = group.Sum(x => x.NumberOfUses);
+            var totalTime = group.Sum(x => x.TotalTime);
+            var commonId = group.First().CommonId;
 
             // The with copy keeps the first tag's Key, Color and IconHash and replaces only the
             // aggregated fields.
