@@ -9,7 +9,7 @@ using JetBrains.Annotations;
 internal static class AesXmlProtector
 {
     private static Func<byte[]>? _getKey;
-    private static Func<byte[]>? _getIV;
+    private static Func<byte[]>? _getIv;
 
     /// <summary>
     /// Key and IV must both be set before any encrypt or decrypt call, or those calls throw.
@@ -23,7 +23,7 @@ internal static class AesXmlProtector
 
     internal static void SetIv(byte[] iv)
     {
-        _getIV = () => iv;
+        _getIv = () => iv;
     }
 
     /// <summary>
@@ -31,13 +31,13 @@ internal static class AesXmlProtector
     /// </summary>
     public static byte[] EncryptElement(XElement element)
     {
-        if (_getKey is null || _getIV is null)
+        if (_getKey is null || _getIv is null)
         {
             throw new InvalidOperationException(Resources.ManicTime_ApplicationEncryptionIsNotInitialized);
         }
 
         using var aesAlg = Aes.Create();
-        using var encryptor = aesAlg.CreateEncryptor(_getKey(), _getIV());
+        using var encryptor = aesAlg.CreateEncryptor(_getKey(), _getIv());
         using var memoryStream = new MemoryStream();
         using (var cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Write))
         {
@@ -46,21 +46,20 @@ internal static class AesXmlProtector
             // short.
             cryptoStream.FlushFinalBlock();
             memoryStream.Position = 0;
-            var encrypted = memoryStream.ToArray();
-            return encrypted;
+            return memoryStream.ToArray();
         }
     }
 
     [MustUseReturnValue]
     public static XElement DecryptElement(byte[] encrypted)
     {
-        if (_getKey is null || _getIV is null)
+        if (_getKey is null || _getIv is null)
         {
             throw new InvalidOperationException(Resources.ManicTime_ApplicationEncryptionIsNotInitialized);
         }
 
         using var aesAlg = Aes.Create();
-        using var decryptor = aesAlg.CreateDecryptor(_getKey(), _getIV());
+        using var decryptor = aesAlg.CreateDecryptor(_getKey(), _getIv());
         using var memoryStream = new MemoryStream();
         // The decrypted plaintext is written into the memory stream and then parsed from the
         // start.
@@ -69,8 +68,7 @@ internal static class AesXmlProtector
             cryptoStream.Write(encrypted);
             cryptoStream.FlushFinalBlock();
             memoryStream.Position = 0;
-            var decrypted = XElement.Load(memoryStream);
-            return decrypted;
+            return XElement.Load(memoryStream);
         }
     }
 }

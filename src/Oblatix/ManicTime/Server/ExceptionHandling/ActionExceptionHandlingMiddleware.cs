@@ -44,13 +44,13 @@ public class ActionExceptionHandlingMiddleware
                     switch (ecException)
                     {
                         case OperationValidationException:
-                            context.Response.StatusCode = 403;
+                            context.Response.StatusCode = StatusCodes.Status403Forbidden;
                             break;
                         case ConcurrencyValidationException:
-                            context.Response.StatusCode = 409;
+                            context.Response.StatusCode = StatusCodes.Status409Conflict;
                             break;
                         default:
-                            context.Response.StatusCode = 400;
+                            context.Response.StatusCode = StatusCodes.Status400BadRequest;
                             break;
                     }
                     

@@ -31,7 +31,7 @@ public static class LegacyEntityValueFactory
                     .Append(new KeyValuePair<string, object?>("skipColor", group.SkipColor))
                     .Append(new KeyValuePair<string, object?>("icon16", group.Icon16))
                     .Append(new KeyValuePair<string, object?>("icon32", group.Icon32))
-                    .Append(new KeyValuePair<string, object?>("folderId", group.FolderId != null ? (int?)folders[group.FolderId!].EntityId : (int?)null))
+                    .Append(new KeyValuePair<string, object?>("folderId", group.FolderId != null ? (int?)folders[group.FolderId!].EntityId : null))
                     .Append(new KeyValuePair<string, object?>("key", group.DisplayKey))
                     .ToArray();
         // Null entries such as a missing colour or icon are left out of the result.

@@ -16,14 +16,16 @@ public partial class UserService : IUserService
 	{
 		using (Profiler.Task("UserService.ChangeUserEmailAsync"))
 		{
-			Oblatix.ManicTime.Shared.Users.ServerUser[] array = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-			Oblatix.ManicTime.Shared.Users.ServerUser serverUser = array.SingleOrDefault();
+			var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
+			var serverUser = users.SingleOrDefault();
 			if (serverUser == null)
 			{
 				throw new NotFoundException($"User with id {userId} could not be found.");
 			}
 
-			serverUser = ((!(serverUser.UserType == "ManicTime")) ? ((!(serverUser.UserType == "Windows")) ? throw new UserNotFoundException() : serverUser.Update(serverUser.Username, serverUser.DisplayName, serverUser.UserKey, email)) : serverUser.Update(email, serverUser.DisplayName, email));
+			serverUser = serverUser.UserType == "ManicTime" ? serverUser.Update(email, serverUser.DisplayName, email)
+				: serverUser.UserType == "Windows" ? serverUser.Update(serverUser.Username, serverUser.DisplayName, serverUser.UserKey, email)
+				: throw new UserNotFoundException();
 			if (serverUser.Password != null)
 			{
 				serverUser = serverUser.ResetPasswordHard(serverUser.Password, TripleDesCipher.Encrypt(_tokenGenerator.Generate()), TripleDesCipher.Encrypt(_tokenGenerator.Generate()));
@@ -36,23 +38,22 @@ public partial class UserService : IUserService
 
 	public async Task<ServerUser> DeactivateUserAsync(ServerUser serverUser, CancellationToken cancellationToken)
 	{
-		Oblatix.ManicTime.Shared.Users.ServerUser[] array = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(serverUser.UserType, serverUser.UserKey), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-		Oblatix.ManicTime.Shared.Users.ServerUser serverUser2 = array.SingleOrDefault();
-		if (serverUser2 == null)
+		var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(serverUser.UserType, serverUser.UserKey), cancellationToken).ConfigureAwait(false);
+		var storedUser = users.SingleOrDefault();
+		if (storedUser == null)
 		{
 			return null;
 		}
 
-		ServerUser serverUser3 = serverUser2.Deactivate();
-		return await _userDatabase.SaveAsync(serverUser3, cancellationToken).ConfigureAwait(false);
+		return await _userDatabase.SaveAsync(storedUser.Deactivate(), cancellationToken).ConfigureAwait(false);
 	}
 
 	public async Task<bool> UserHasAllowedOperationAsync(int currentUserId, ServerUser user, ServerUserOperation serverUserOperation, CancellationToken cancellationToken)
 	{
 		string authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
-		bool value = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-		ServerUser[] activeUsers = await _userDatabase.GetUsersAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-		UsersAllowedOperationsBuilder usersAllowedOperationsBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, value), activeUsers);
+		bool isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+		ServerUser[] activeUsers = await _userDatabase.GetUsersAsync(cancellationToken).ConfigureAwait(false);
+		var usersAllowedOperationsBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, isUserCountBelowLicenseLimit), activeUsers);
 		return usersAllowedOperationsBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
 	}
 }

@@ -280,9 +280,7 @@ public partial class UserService : IUserService
             serverUser = serverUser.Archive();
         }
 
-        var user = await _userDatabase.CreateAsync(serverUser, cancellationToken);
-
-        return user;
+        return await _userDatabase.CreateAsync(serverUser, cancellationToken);
     }
 
     public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
