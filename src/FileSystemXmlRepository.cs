@@ -79,8 +79,7 @@ internal class FileSystemXmlRepository : IXmlRepository
         try
         {
             var encrypted = File.ReadAllBytes(filename);
-            var decryptedElement = AesXmlProtector.DecryptElement(encrypted);
-            return decryptedElement;
+            return AesXmlProtector.DecryptElement(encrypted);
         }
         catch (Exception e)
         {
@@ -97,8 +96,7 @@ internal class FileSystemXmlRepository : IXmlRepository
     {
         var manicTimeDataDir = _globalSettings.DataDir();
         // Keys live in "dataProtectionKeys" under the configured data folder.
-        var keysDir = new DirectoryInfo(Path.Combine(manicTimeDataDir, "dataProtectionKeys"));
-        return keysDir;
+        return new DirectoryInfo(Path.Combine(manicTimeDataDir, "dataProtectionKeys"));
     }
     
     private XElement? GetXmlFromFile(FileSystemInfo fileSystemInfo)
